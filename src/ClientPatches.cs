@@ -23,9 +23,9 @@ namespace HeadlessCampaignServer
         public static bool AutoConnectPending { get; set; } = false;
 
         /// <summary>
-        /// Server address for auto-connect.
+        /// Server address for auto-connect and the connect key; BANNERLORD_SERVER_ADDRESS sets it.
         /// </summary>
-        public static string ServerAddress { get; set; } = "203.0.113.10";
+        public static string ServerAddress { get; set; } = Environment.GetEnvironmentVariable("BANNERLORD_SERVER_ADDRESS") ?? "203.0.113.10";
 
         #region Patches Registration
 

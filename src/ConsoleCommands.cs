@@ -4,7 +4,6 @@ using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
-using TaleWorlds.Library.CommandLineFunctionality;
 using HarmonyLib;
 
 namespace HeadlessCampaignServer

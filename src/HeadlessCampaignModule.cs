@@ -52,6 +52,7 @@ namespace HeadlessCampaignServer
             if (_headlessModeEnabled)
             {
                 Debug.Print("[HeadlessCampaignServer] DEDICATED SERVER MODE ENABLED", 0, Debug.DebugColor.White, 17592186044416UL);
+                AutoCampaignStarter.Reset();
                 
                 // Apply Harmony patches for headless mode
                 _harmony = new Harmony("HeadlessCampaignServer");
@@ -360,7 +361,7 @@ namespace HeadlessCampaignServer
             // - = Connect to dedicated server
             if (Input.IsKeyPressed(InputKey.Minus))
             {
-                HeadlessCampaignServer.Network.Client.ClientTest.Connect("203.0.113.10");
+                HeadlessCampaignServer.Network.Client.ClientTest.Connect(ClientPatches.ServerAddress);
             }
             
             // = = Disconnect from server

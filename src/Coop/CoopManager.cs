@@ -593,7 +593,7 @@ namespace HeadlessCampaignServer.Coop
 
                 // The sender is excluded because it already learned its own party from the
                 // assignment message.
-                _server.Broadcast(MessageType.PlayerCharacterBroadcast, msg.Serialize(), exceptClientId: client.PlayerId);
+                _server.Broadcast(MessageType.PlayerCharacterBroadcast, msg.Serialize(), excludePlayerId: client.PlayerId);
                 
                 Debug.Print(
                     $"[CoopManager] Broadcast PlayerCharacter for '{client.PlayerName}' to all clients " +

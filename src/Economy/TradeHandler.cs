@@ -7,6 +7,7 @@ using TaleWorlds.ObjectSystem;
 using TaleWorlds.Library;
 using HeadlessCampaignServer.Network.Protocol.Messages;
 using HeadlessCampaignServer.Sync;
+using TradeStatus = HeadlessCampaignServer.Network.Protocol.Messages.TradeResultStatus;
 
 namespace HeadlessCampaignServer.Economy
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using TaleWorlds.Library;
+using ClientMarketCategory = HeadlessCampaignServer.Sync.MarketCategoryData;
 
 namespace HeadlessCampaignServer.Network.Client
 {

@@ -1,0 +1,12 @@
+namespace HeadlessCampaignServer.Network.Client
+{
+    /// <summary>
+    /// Connection state of the NetworkClient.
+    /// </summary>
+    public enum ClientState
+    {
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}

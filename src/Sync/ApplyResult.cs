@@ -1,0 +1,15 @@
+namespace HeadlessCampaignServer.Sync
+{
+    /// <summary>
+    /// Result of a SafeStateApplicator apply call.
+    /// </summary>
+    public enum ApplyResult
+    {
+        Queued,
+        DryRun,
+        NoChange,
+        InvalidPosition,
+        InvalidValue,
+        ObjectNotFound
+    }
+}
