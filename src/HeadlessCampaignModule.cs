@@ -193,6 +193,7 @@ namespace HeadlessCampaignServer
                         {
                             new HeadlessCampaignServer.Coop.PlayerPresenceTracker(netSrv);
                             Debug.Print("[HeadlessCampaignServer] PlayerPresenceTracker initialized", 0, Debug.DebugColor.White, 17592186044416UL);
+                            HeadlessCampaignServer.Coop.CoopManager.Instance.Initialize(netSrv);
                         }
                     }
                     catch (Exception ex) { Debug.Print($"[HeadlessCampaignServer] PlayerPresenceTracker init failed: {ex.Message}", 0, Debug.DebugColor.White, 17592186044416UL); }

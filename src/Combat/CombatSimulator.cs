@@ -255,7 +255,7 @@ namespace HeadlessCampaignServer.Combat
                           float attackerMorale, float defenderMorale)
         {
             // totalTicks is fixed at the start of the loop. Each strike goes to a side with a
-            // probability based on its remaining ticks, so the split between sides is random.
+            // probability based on both sides' remaining ticks, so the split between sides is random.
             int totalTicks = attackerTicks + defenderTicks;
             if (totalTicks == 0)
                 return (0, 0, 0, 0, 0, 0);
@@ -265,7 +265,7 @@ namespace HeadlessCampaignServer.Combat
 
             for (int i = 0; i < totalTicks; i++)
             {
-                if (_random.NextDouble() < (double)attackerTicks / totalTicks)
+                if (_random.NextDouble() < (double)attackerTicks / (attackerTicks + defenderTicks))
                 {
                     // Attacker strikes
                     attackerTicks--;

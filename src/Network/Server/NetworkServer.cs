@@ -175,8 +175,7 @@ namespace HeadlessCampaignServer.Network.Server
                         break;
 
                     case MessageType.Heartbeat:
-                        // Echo back
-                        client.Send(MessageType.Heartbeat, payload);
+                        // A client's heartbeat answers ours; receiving it refreshed LastActivity.
                         break;
 
                     case MessageType.Disconnect:

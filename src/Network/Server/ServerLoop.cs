@@ -155,7 +155,7 @@ namespace HeadlessCampaignServer.Network.Server
 
         private void UpdateStateFromGame()
         {
-            _ = StateManager.Instance;
+            StateManager.Instance?.UpdateFromGame();
         }
 
         private void SimulateMovement()
