@@ -82,9 +82,9 @@ namespace HeadlessCampaignServer.Persistence
         /// </summary>
         public void PlayerDisconnected(string playerId)
         {
-            // Unknown IDs are ignored; the session and its party mapping are kept so the party
-            // stays owned and on hold.
-            if (_players.TryGetValue(playerId, out var session))
+            // Unknown IDs (and the null ID of a client refused before its handshake) are ignored;
+            // the session and its party mapping are kept so the party stays owned and on hold.
+            if (playerId != null && _players.TryGetValue(playerId, out var session))
             {
                 session.IsOnline = false;
                 session.LastActivity = DateTime.UtcNow;

@@ -42,9 +42,12 @@ namespace Game
 
         public bool Exited { get; private set; }
 
-        /// <summary>Loads the game's own module and those under Modules/, then shows the main menu.</summary>
+        /// <summary>Loads the game's own module and those under Modules/, then shows the main menu (no game running).</summary>
         public void Start()
         {
+            TaleWorlds.CampaignSystem.Campaign.Current = null;
+            TaleWorlds.Core.Game.Current = null;
+            SandBox.View.Map.MapScreen.Current = null;
             var module = new Module();
             Module.CurrentModule = module;
             GameStateManager.Current = new GameStateManager();

@@ -185,7 +185,7 @@ namespace TaleWorlds.Library
 
         /// <summary>
         /// Runs a console line "group.name args..." through the functions found by reflection in
-        /// the loaded assemblies; returns null when no function has that name.
+        /// the loaded game and module assemblies; returns null when no function has that name.
         /// </summary>
         internal static string Call(string line)
         {
@@ -193,8 +193,11 @@ namespace TaleWorlds.Library
             if (parts.Count == 0) return null;
             string key = parts[0];
             parts.RemoveAt(0);
+            string apiName = typeof(CommandLineFunctionality).Assembly.GetName().Name;
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
+                // Console functions live in the game and in the modules built against it.
+                if (assembly.GetName().Name != apiName && !Array.Exists(assembly.GetReferencedAssemblies(), a => a.Name == apiName)) continue;
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (System.Reflection.ReflectionTypeLoadException ex) { types = Array.FindAll(ex.Types, t => t != null); }

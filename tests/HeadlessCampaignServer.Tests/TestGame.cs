@@ -20,11 +20,11 @@ namespace HeadlessCampaignServer.Tests
     {
         public GameHost Host { get; } = new GameHost();
 
-        public TestGame(bool server)
+        public TestGame(bool server, bool keepSaves = false)
         {
             Environment.SetEnvironmentVariable("BANNERLORD_HEADLESS", server ? "1" : null);
             ClientPatches.ServerAddress = "127.0.0.1";
-            foreach (var dir in new[] { "Saves", "Modules/HeadlessCampaignServer/ServerSaves" })
+            foreach (var dir in keepSaves ? new string[0] : new[] { "Saves", "Modules/HeadlessCampaignServer/ServerSaves" })
             {
                 var path = Path.Combine(AppContext.BaseDirectory, dir);
                 if (Directory.Exists(path)) foreach (var file in Directory.GetFiles(path)) File.Delete(file);
@@ -33,6 +33,7 @@ namespace HeadlessCampaignServer.Tests
             PlayerPresenceTracker.Instance?.Dispose();
             CoopManager.Instance.Cleanup();
             GhostPartyManager.Instance?.Dispose();
+            Persistence.PlayerRegistry.Instance.Clear();
             Host.Start();
         }
 
