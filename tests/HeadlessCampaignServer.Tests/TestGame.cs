@@ -34,6 +34,7 @@ namespace HeadlessCampaignServer.Tests
             CoopManager.Instance.Cleanup();
             GhostPartyManager.Instance?.Dispose();
             Persistence.PlayerRegistry.Instance.Clear();
+            Sync.SafeStateApplicator.Instance?.InvalidateCache();
             Host.Start();
         }
 
