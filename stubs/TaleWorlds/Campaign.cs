@@ -25,9 +25,7 @@ namespace TaleWorlds.CampaignSystem
     {
         Stop,
         UnstoppablePlay,
-        StoppablePlay,
-        FastForwardStop,
-        UnstoppableFastForward
+        FastForwardStop
     }
 
     public struct CampaignTime
@@ -64,15 +62,12 @@ namespace TaleWorlds.CampaignSystem
 
     public interface IFaction
     {
-        TextObject Name { get; }
         bool IsAtWarWith(IFaction other);
     }
 
     public class Kingdom : MBObjectBase, IFaction
     {
         internal readonly HashSet<Kingdom> Wars = new HashSet<Kingdom>();
-
-        public TextObject Name { get; internal set; }
 
         public bool IsAtWarWith(IFaction other)
         {
@@ -142,7 +137,7 @@ namespace TaleWorlds.CampaignSystem
     public class CharacterObject : BasicCharacterObject
     {
         public bool IsHero => HeroObject != null;
-        public Hero HeroObject { get; internal set; }
+        internal Hero HeroObject { get; set; }
         public Occupation Occupation { get; internal set; }
         public int Tier { get; internal set; }
         public CultureObject Culture { get; internal set; }
@@ -173,7 +168,6 @@ namespace TaleWorlds.CampaignSystem
         public static IEnumerable<Hero> AllAliveHeroes => Campaign.Current?.AliveHeroes.ToList() ?? new List<Hero>();
 
         public TextObject Name { get; private set; }
-        public TextObject FirstName { get; private set; }
         public CultureObject Culture { get; set; }
         public Clan Clan { get; internal set; }
         public CharacterObject CharacterObject { get; internal set; }
@@ -204,7 +198,6 @@ namespace TaleWorlds.CampaignSystem
         public void SetName(TextObject fullName, TextObject firstName)
         {
             Name = fullName;
-            FirstName = firstName;
             if (CharacterObject != null) CharacterObject.Name = fullName;
         }
 
@@ -380,8 +373,7 @@ namespace TaleWorlds.CampaignSystem
         internal void Tick(float realDt)
         {
             if (TimeControlMode == CampaignTimeControlMode.Stop) return;
-            bool fast = TimeControlMode == CampaignTimeControlMode.UnstoppableFastForward;
-            float hours = realDt * HoursPerSecond * (fast ? 4f : 1f);
+            float hours = realDt * HoursPerSecond;
             CurrentHours += hours;
             foreach (var party in PartiesCopy())
             {

@@ -81,8 +81,8 @@ namespace TaleWorlds.InputSystem
     public enum InputKey
     {
         D0, D1, D2, D3, D4, D5, D6, D7, D8, D9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        B, G, H, I, J, K, L, M, N, O, P, Q, T, U, Y,
+        F5, F6, F7, F8, F9, F10, F11, F12,
         Minus, Equals, BackSpace, OpenBraces, CloseBraces, BackSlash, Apostrophe, Period,
         LeftShift, RightShift, LeftControl, RightControl
     }
@@ -160,7 +160,6 @@ namespace TaleWorlds.Core
 
     public enum BattleSideEnum
     {
-        None = -1,
         Defender = 0,
         Attacker = 1
     }
@@ -244,8 +243,8 @@ namespace TaleWorlds.Core
 
     public struct StaticBodyProperties
     {
-        public ulong KeyPart1;
-        public ulong KeyPart2;
+        internal ulong KeyPart1;
+        internal ulong KeyPart2;
 
         public override string ToString() => $"{KeyPart1:X16}{KeyPart2:X16}";
     }
@@ -253,9 +252,9 @@ namespace TaleWorlds.Core
     /// <summary>Body properties written as "age;weight;build;key" where key is 32 hex digits.</summary>
     public struct BodyProperties
     {
-        public float Age;
-        public float Weight;
-        public float Build;
+        internal float Age;
+        internal float Weight;
+        internal float Build;
         public StaticBodyProperties StaticProperties;
 
         public static bool FromString(string keyValue, out BodyProperties bodyProperties)

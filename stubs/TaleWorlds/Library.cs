@@ -24,8 +24,6 @@ namespace TaleWorlds.Library
             float dx = other.x - x, dy = other.y - y;
             return (float)Math.Sqrt(dx * dx + dy * dy);
         }
-
-        public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
     public struct Vec3
@@ -46,7 +44,6 @@ namespace TaleWorlds.Library
 
     public struct MatrixFrame
     {
-        public Vec3 origin;
     }
 
     public static class MathF

@@ -138,8 +138,8 @@ namespace TaleWorlds.CampaignSystem.Party
 
         public int Index { get; }
         public MobileParty MobileParty { get; }
-        public TextObject Name => MobileParty.Name;
-        public TroopRoster MemberRoster => MobileParty.MemberRoster;
+        internal TextObject Name => MobileParty.Name;
+        internal TroopRoster MemberRoster => MobileParty.MemberRoster;
     }
 
     public class MobileParty : MBObjectBase
@@ -168,7 +168,7 @@ namespace TaleWorlds.CampaignSystem.Party
         public TroopRoster PrisonRoster { get; } = new TroopRoster();
         public ItemRoster ItemRoster { get; } = new ItemRoster();
         public Hero LeaderHero { get; internal set; }
-        public Clan ActualClan { get; internal set; }
+        internal Clan ActualClan { get; set; }
         public bool IsActive { get; internal set; } = true;
         public bool IsVisible { get; set; } = true;
         public bool IsDisbanding => false;

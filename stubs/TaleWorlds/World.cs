@@ -247,7 +247,7 @@ namespace TaleWorlds.CampaignSystem
                     template.Stacks.Add((objects.GetObject<CharacterObject>(stack.Key), stack.Value));
                 culture.DefaultPartyTemplate = template;
             }
-            foreach (var k in data.Kingdoms) campaign.Kingdoms.Add(objects.Register(new Kingdom { Name = new TextObject(k.Name) }, k.Id));
+            foreach (var k in data.Kingdoms) campaign.Kingdoms.Add(objects.Register(new Kingdom(), k.Id));
             foreach (var k in data.Kingdoms)
             {
                 var kingdom = objects.GetObject<Kingdom>(k.Id);
