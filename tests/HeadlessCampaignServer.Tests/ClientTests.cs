@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using HeadlessCampaignServer.Coop;
 using HeadlessCampaignServer.Network;
@@ -38,19 +37,7 @@ namespace HeadlessCampaignServer.Tests
         [Fact]
         public void ServerAddressSettingComesFromTheEnvironment()
         {
-            var start = new ProcessStartInfo("dotnet", "Game.dll")
-            {
-                WorkingDirectory = AppContext.BaseDirectory,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false
-            };
-            start.Environment["BANNERLORD_SERVER_ADDRESS"] = "127.0.0.1";
-            start.Environment.Remove("BANNERLORD_HEADLESS");
-            using var process = Process.Start(start);
-            process.StandardInput.WriteLine("menu New Online Game\nwait 2\nMinus\nwait 1\nquit");
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(30000));
+            string output = TestGame.RunProcess("menu New Online Game\nwait 2\nMinus\nwait 1\nquit");
             Assert.Contains("Auto-connect flag set → server 127.0.0.1", output);
             Assert.Equal(2, output.Split('\n').Count(l => l.Trim() == "Connecting to 127.0.0.1:7210..."));
         }

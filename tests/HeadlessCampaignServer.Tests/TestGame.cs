@@ -71,6 +71,25 @@ namespace HeadlessCampaignServer.Tests
 
         public bool Printed(string text) => Host.Lines.Any(l => l.Contains(text));
 
+        /// <summary>Runs the stand-in game executable as a client pointed at this machine, types the lines, returns its output.</summary>
+        public static string RunProcess(string typedLines)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", "Game.dll")
+            {
+                WorkingDirectory = AppContext.BaseDirectory,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            start.Environment["BANNERLORD_SERVER_ADDRESS"] = "127.0.0.1";
+            start.Environment.Remove("BANNERLORD_HEADLESS");
+            using var process = System.Diagnostics.Process.Start(start);
+            process.StandardInput.WriteLine(typedLines);
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(30000));
+            return output;
+        }
+
         public void Dispose()
         {
             Host.Quit();

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -34,19 +33,7 @@ namespace HeadlessCampaignServer.Tests
         [Fact]
         public void KeysRefuseBeforeTheirSystemIsReadyOrOutsideATown()
         {
-            var start = new ProcessStartInfo("dotnet", "Game.dll")
-            {
-                WorkingDirectory = AppContext.BaseDirectory,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false
-            };
-            start.Environment["BANNERLORD_SERVER_ADDRESS"] = "127.0.0.1";
-            start.Environment.Remove("BANNERLORD_HEADLESS");
-            using var process = Process.Start(start);
-            process.StandardInput.WriteLine("menu New Online Game\nwait 2\nD3\nF11\nD0\nM\nY\nenter Castle Ironwall\nM\nquit");
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(30000));
+            string output = TestGame.RunProcess("menu New Online Game\nwait 2\nD3\nF11\nD0\nM\nY\nenter Castle Ironwall\nM\nquit");
             foreach (var refusal in new[] { "MovementSimulator not initialized! Press F1.", "StateManager not initialized! Press F5 first.",
                 "Start server first (key 7)", "Not in a settlement", "Нужно быть в городе!", "Not in a town" })
                 Assert.Contains(refusal, output);
