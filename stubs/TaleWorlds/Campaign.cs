@@ -325,10 +325,8 @@ namespace TaleWorlds.CampaignSystem
 
         public Campaign(CampaignGameMode gameMode)
         {
-            GameMode = gameMode;
         }
 
-        internal CampaignGameMode GameMode { get; }
         public IMapSceneCreator MapSceneCreator { get; set; }
         internal IMapScene MapScene { get; set; }
         public MBObjectManager ObjectManager => MBObjectManager.Instance;
@@ -356,7 +354,6 @@ namespace TaleWorlds.CampaignSystem
         internal Hero MainHero;
         internal Clan PlayerClan;
         internal MobileParty MainParty;
-        internal readonly List<Kingdom> Kingdoms = new List<Kingdom>();
         internal readonly List<Clan> Clans = new List<Clan>();
         internal readonly List<Hero> AliveHeroes = new List<Hero>();
         internal readonly List<Settlement> Settlements = new List<Settlement>();

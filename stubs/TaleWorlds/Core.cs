@@ -205,7 +205,6 @@ namespace TaleWorlds.Core
     {
         public ItemCategory ItemCategory { get; internal set; }
         public int Value { get; internal set; }
-        public TextObject Name { get; internal set; }
     }
 
     public struct EquipmentElement

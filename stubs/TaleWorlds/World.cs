@@ -223,7 +223,7 @@ namespace TaleWorlds.CampaignSystem
             foreach (var c in data.ItemCategories) objects.Register(new ItemCategory { BaseValue = c.Value }, c.Id);
             foreach (var i in data.Items)
             {
-                objects.Register(new ItemObject { Name = new TextObject(i.Name), ItemCategory = objects.GetObject<ItemCategory>(i.Category), Value = i.Value }, i.Id);
+                objects.Register(new ItemObject { ItemCategory = objects.GetObject<ItemCategory>(i.Category), Value = i.Value }, i.Id);
             }
             foreach (var c in data.Cultures) objects.Register(new CultureObject { Name = new TextObject(c.Name), IsBandit = c.Bandit }, c.Id);
             foreach (var t in data.Troops)
@@ -247,7 +247,7 @@ namespace TaleWorlds.CampaignSystem
                     template.Stacks.Add((objects.GetObject<CharacterObject>(stack.Key), stack.Value));
                 culture.DefaultPartyTemplate = template;
             }
-            foreach (var k in data.Kingdoms) campaign.Kingdoms.Add(objects.Register(new Kingdom(), k.Id));
+            foreach (var k in data.Kingdoms) objects.Register(new Kingdom(), k.Id);
             foreach (var k in data.Kingdoms)
             {
                 var kingdom = objects.GetObject<Kingdom>(k.Id);
