@@ -148,7 +148,7 @@ namespace HeadlessCampaignServer.Network
                 Stopwatch sw = Stopwatch.StartNew();
                 
                 // Conectar como cliente
-                var tcpClient = new System.Net.Sockets.TcpClient();
+                using var tcpClient = new System.Net.Sockets.TcpClient();
                 tcpClient.Connect("127.0.0.1", 7210);
                 ShowMessage("TCP connected", Colors.Green);
                 
@@ -180,9 +180,9 @@ namespace HeadlessCampaignServer.Network
                 
                 // Recibir respuesta
                 var buffer = new byte[65536];
-                var bytesRead = networkStream.Read(buffer, 0, 13);
+                var bytesRead = networkStream.ReadAtLeast(buffer.AsSpan(0, 13), 13, false);
                 
-                if (bytesRead > 0)
+                if (bytesRead == 13)
                 {
                     using (var ms = new System.IO.MemoryStream(buffer, 0, 13))
                     using (var reader = new System.IO.BinaryReader(ms))
@@ -193,7 +193,7 @@ namespace HeadlessCampaignServer.Network
                         if (recvHeader.PayloadSize > 0)
                         {
                             var respPayload = new byte[recvHeader.PayloadSize];
-                            networkStream.Read(respPayload, 0, recvHeader.PayloadSize);
+                            networkStream.ReadExactly(respPayload, 0, recvHeader.PayloadSize);
                             
                             if (recvHeader.Type == MessageType.HandshakeAck)
                             {

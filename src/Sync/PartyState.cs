@@ -181,12 +181,11 @@ namespace HeadlessCampaignServer.Sync
 
             Behavior = (byte)party.DefaultBehavior;
 
-            // The target point is written straight to the fields, bypassing the setter, so a
-            // changed target point alone sets no dirty bit; it is only sent when an id in the same
-            // group changes.
+            // A changed target point alone sets the target bit through the setter, which marks dirty
+            // without comparing, so it is called only when the point differs.
             var target = party.TargetPosition;
-            _targetX = target.X;
-            _targetY = target.Y;
+            if (_targetX != target.X || _targetY != target.Y)
+                TargetPosition = new Vec2(target.X, target.Y);
 
             TargetPartyId = (uint)(party.TargetParty?.Id.InternalValue ?? 0);
             TargetSettlementId = (uint)(party.TargetSettlement?.Id.InternalValue ?? 0);

@@ -257,8 +257,9 @@ namespace HeadlessCampaignServer.Sync
                         float posDiffY = remoteParty.PosY - currentPos.y;
                         // Steering alone does not close large gaps, so a party more than 25 units
                         // from the server position is placed there directly after its new order is
-                        // set.
-                        if (posDiffX * posDiffX + posDiffY * posDiffY > DRIFT_TELEPORT_THRESHOLD * DRIFT_TELEPORT_THRESHOLD)
+                        // set, provided that position is on the map.
+                        if (IsValidMapPosition(new Vec2(remoteParty.PosX, remoteParty.PosY)) &&
+                            posDiffX * posDiffX + posDiffY * posDiffY > DRIFT_TELEPORT_THRESHOLD * DRIFT_TELEPORT_THRESHOLD)
                         {
                             localParty.Position = new CampaignVec2(new Vec2(remoteParty.PosX, remoteParty.PosY), true);
                             TeleportsForced++;

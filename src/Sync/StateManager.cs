@@ -34,6 +34,10 @@ namespace HeadlessCampaignServer.Sync
         private readonly Dictionary<uint, SettlementState> _settlementStates = new Dictionary<uint, SettlementState>();
         private readonly Dictionary<uint, HeroState> _heroStates = new Dictionary<uint, HeroState>();
         private readonly Dictionary<uint, MarketState> _marketStates = new Dictionary<uint, MarketState>();
+        /// <summary>
+        /// Ids of parties pruned since the last ClearAllDirtyFlags, sent at the end of the next delta.
+        /// </summary>
+        private readonly HashSet<uint> _removedPartyIds = new HashSet<uint>();
         #endregion
 
         #region Properties
@@ -105,6 +109,7 @@ namespace HeadlessCampaignServer.Sync
                 {
                     state = new PartyState { Id = id };
                     _partyStates[id] = state;
+                    _removedPartyIds.Remove(id);
                 }
 
                 state.UpdateFrom(mobileParty);
@@ -118,6 +123,7 @@ namespace HeadlessCampaignServer.Sync
             foreach (var key in toRemove)
             {
                 _partyStates.Remove(key);
+                _removedPartyIds.Add(key);
             }
         }
 
@@ -321,9 +327,10 @@ namespace HeadlessCampaignServer.Sync
             using (var ms = new System.IO.MemoryStream())
             using (var writer = new System.IO.BinaryWriter(ms))
             {
-                // Same framing as the full snapshot but with type 0x11 and delta records. Dirty
-                // flags are not cleared here; ClearAllDirtyFlags has to be called after sending,
-                // or the next delta repeats these entities.
+                // Same framing as the full snapshot but with type 0x11 and delta records, then a
+                // count and the ids of parties removed since the last send. Dirty flags are not
+                // cleared here; ClearAllDirtyFlags has to be called after sending, or the next
+                // delta repeats these entities.
                 writer.Write((byte)0x11);
                 writer.Write(StateVersion);
                 writer.Write(CurrentTick);
@@ -360,6 +367,10 @@ namespace HeadlessCampaignServer.Sync
                     writer.Write((byte)6);
                     state.SerializeDelta(writer);
                 }
+
+                writer.Write(_removedPartyIds.Count);
+                foreach (var id in _removedPartyIds)
+                    writer.Write(id);
 
                 return ms.ToArray();
             }
@@ -451,6 +462,7 @@ namespace HeadlessCampaignServer.Sync
             foreach (var state in _settlementStates.Values) state.ClearDirty();
             foreach (var state in _heroStates.Values) state.ClearDirty();
             foreach (var state in _marketStates.Values) state.ClearDirty();
+            _removedPartyIds.Clear();
         }
 
         /// <summary>

@@ -95,8 +95,30 @@ namespace HeadlessCampaignServer.Tests
             lord.Position = new CampaignVec2(new Vec2(server.PosX + 100, server.PosY), true);
             Assert.Contains("=== FORCE STATE UPDATE ===", game.Run("CloseBraces"));
             Assert.True(lord.GetPosition2D.Distance(new Vec2(server.PosX, server.PosY)) < 5f);
+            (server.TargetX, server.TargetY, server.PosX) = (server.PosX + 10, server.PosY, 1500f);
+            game.Run("CloseBraces");
+            Assert.True(lord.GetPosition2D.x < 1200f); // an off-map server position is not taken
 
             Assert.Contains("AI unlocked, local game running independently", game.Run("OpenBraces"));
+        }
+
+        [Fact]
+        public void AClientReconnectedAtOnceKeepsItsNewConnection()
+        {
+            using var game = new TestGame(server: false);
+            NetworkTest.StartServer();
+            var client = new NetworkClient();
+            client.Connect("127.0.0.1");
+            Assert.True(game.RunUntil(() => client.State == ClientState.Connected));
+            for (int i = 0; i < 10; i++) // the old receive thread wakes at a varying moment
+            {
+                client.Disconnect();
+                client.Connect("127.0.0.1");
+                Assert.True(game.RunUntil(() => client.State == ClientState.Connected));
+                game.RunUntil(() => false, 0.05);
+                Assert.Equal(ClientState.Connected, client.State);
+            }
+            client.Dispose();
         }
 
         [Fact]

@@ -4,11 +4,13 @@ using System.Linq;
 using System.Net.Sockets;
 using HarmonyLib;
 using HeadlessCampaignServer.Coop;
+using HeadlessCampaignServer.Network.Client;
 using HeadlessCampaignServer.Network.Protocol;
 using HeadlessCampaignServer.Network.Protocol.Messages;
 using HeadlessCampaignServer.Network.Server;
 using HeadlessCampaignServer.Persistence;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Actions;
 using TaleWorlds.CampaignSystem.GameComponents;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements;
@@ -102,6 +104,10 @@ namespace HeadlessCampaignServer.Tests
             Assert.Equal("Version mismatch. Server: 1.0.0, Client: 0.9", refused.ErrorMessage);
             Assert.True(game.RunUntil(() => old.Closed, 5));
 
+            using var large = new ProtocolClient();
+            large.Send(MessageType.Heartbeat, new byte[100000]);
+            Assert.True(game.RunUntil(() => large.Closed, 5));
+
             using var again = new ProtocolClient();
             again.Handshake("client-a");
             Assert.True(game.Printed("Reconnection detected for ClientId client-a"));
@@ -133,6 +139,8 @@ namespace HeadlessCampaignServer.Tests
             a.Send(MessageType.PositionUpdate, new PositionUpdateMessage { PosX = float.NaN, PosY = 1, ClanId = "" }.Serialize());
             Assert.True(game.RunUntil(() => game.Printed("Ignoring non-finite position from 2")));
             a.Send(MessageType.PositionUpdate, new PositionUpdateMessage { PosX = 181, PosY = 221, Flags = 1, ClanId = "" }.Serialize());
+            System.Threading.Thread.Sleep(300);
+            Assert.NotEqual(new Vec2(181, 221), MobileParty.MainParty.GetPosition2D); // moved by the game's tick, not the receive thread
             Assert.True(game.RunUntil(() => MobileParty.MainParty.GetPosition2D.Equals(new Vec2(181, 221))));
 
             var millbrook = Place("village_millbrook");
@@ -190,6 +198,37 @@ namespace HeadlessCampaignServer.Tests
             Assert.True(game.RunUntil(() => silent.Closed, 18));
             Assert.True(game.Printed("Client 2 timed out"));
             Assert.False(a.Closed);
+        }
+
+        [Fact]
+        public void DeltasCarryNewTargetPointsAndRemovedPartiesAndOlderOnesAreSkipped()
+        {
+            using var game = StartServer();
+            using var a = new ProtocolClient();
+            a.Handshake("client-a");
+            var sync = new ClientStateSync();
+            sync.ApplySnapshot(FullSnapshotMessage.Deserialize(a.WaitFor(MessageType.FullSnapshot)).StateData, 0);
+            byte[] last = null;
+            bool Follow(Func<bool> done) => game.RunUntil(() =>
+            {
+                for (byte[] d; !done() && (d = a.TryWaitFor(MessageType.DeltaUpdate, 0.01)) != null; last = d)
+                    sync.ApplyDelta(DeltaUpdateMessage.Deserialize(d).DeltaData, 0);
+                return done();
+            });
+
+            var main = MobileParty.MainParty;
+            main.SetMoveGoToPoint(new CampaignVec2(new Vec2(210, 300), true), MobileParty.NavigationType.Default);
+            Assert.True(Follow(() => sync.GetParty(main.Id.InternalValue).TargetX == 210f));
+            var older = last;
+            main.SetMoveGoToPoint(new CampaignVec2(new Vec2(220, 300), true), MobileParty.NavigationType.Default);
+            Assert.True(Follow(() => sync.GetParty(main.Id.InternalValue).TargetX == 220f));
+            sync.ApplyDelta(DeltaUpdateMessage.Deserialize(older).DeltaData, 0);
+            Assert.Equal(220f, sync.GetParty(main.Id.InternalValue).TargetX);
+
+            var bandit = MobileParty.All.First(p => p.IsBandit);
+            Assert.NotNull(sync.GetParty(bandit.Id.InternalValue));
+            DestroyPartyAction.Apply(null, bandit);
+            Assert.True(Follow(() => sync.GetParty(bandit.Id.InternalValue) == null));
         }
 
         [Fact]

@@ -25,6 +25,7 @@ namespace HeadlessCampaignServer.Network.Client
         private Dictionary<uint, ClientMarketState> _markets;
 
         private long _lastAppliedTick;
+        private int _lastAppliedVersion;
         private int _missedDeltas;
         private const int MaxMissedDeltas = 5;
 
@@ -117,6 +118,7 @@ namespace HeadlessCampaignServer.Network.Client
                     // comes from the payload header. The gap check uses only the payload tick.
                     LastServerTick = serverTick;
                     _lastAppliedTick = tickVal;
+                    _lastAppliedVersion = version;
                     _missedDeltas = 0;
                     SnapshotsApplied++;
                     IsInitialized = true;
@@ -162,6 +164,11 @@ namespace HeadlessCampaignServer.Network.Client
                     byte msgType = reader.ReadByte();
                     int version = reader.ReadInt32();
                     long tickVal = reader.ReadInt64();
+
+                    // A duplicated or reordered delta older than the applied state is skipped. Ticks
+                    // are whole campaign hours, so within one tick the state version orders deltas.
+                    if (tickVal < _lastAppliedTick || (tickVal == _lastAppliedTick && version < _lastAppliedVersion))
+                        return;
 
                     // Check for missed deltas
                     if (tickVal > _lastAppliedTick + 1)
@@ -218,11 +225,20 @@ namespace HeadlessCampaignServer.Network.Client
                         }
                     }
 
+                    // Drop parties the server removed
+                    if (ms.Position < ms.Length)
+                    {
+                        int removedCount = reader.ReadInt32();
+                        for (int i = 0; i < removedCount; i++)
+                            _parties.Remove(reader.ReadUInt32());
+                    }
+
                     // These are reached only when the whole payload parsed. A delta that throws
                     // midway has still changed the entities read before the failure, but the tick
                     // does not advance.
                     LastServerTick = serverTick;
                     _lastAppliedTick = tickVal;
+                    _lastAppliedVersion = version;
                     DeltasApplied++;
                 }
             }

@@ -49,6 +49,10 @@ namespace HeadlessCampaignServer.Network.Client
 
             try
             {
+                // A client whose connection dropped by itself is released before it is replaced,
+                // and the snapshot count restarts so the first snapshot refreshes the cache.
+                _client?.Dispose();
+                _snapshotsReceived = 0;
                 _client = new NetworkClient();
                 _stateSync = new ClientStateSync();
 

@@ -20,6 +20,7 @@ namespace HeadlessCampaignServer.Network.Client
         private byte[] _receiveBuffer;
         private Thread _receiveThread;
         private bool _disposed;
+        private readonly object _disconnectLock = new object();
         private string _clientId;
         private string _playerName;
 
@@ -157,8 +158,8 @@ namespace HeadlessCampaignServer.Network.Client
             _clientId = GenerateClientId();
             _playerName = "Player";
 
-            // The last constructed client becomes Instance; Dispose clears it even if a newer
-            // client has replaced it since.
+            // The last constructed client becomes Instance; Dispose clears it only while it is
+            // still this client.
             Instance = this;
         }
 
@@ -250,6 +251,7 @@ namespace HeadlessCampaignServer.Network.Client
             catch (Exception ex)
             {
                 Log($"Connection failed: {ex.Message}");
+                _client?.Close();
                 State = ClientState.Disconnected;
                 EnqueueMainThread(() => OnDisconnected?.Invoke(ex.Message));
             }
@@ -261,8 +263,10 @@ namespace HeadlessCampaignServer.Network.Client
         private void ReceiveLoop()
         {
             // The loop ends once the socket reports disconnected or Dispose has run; Disconnect
-            // nulls _client, which makes IsConnected false.
-            while (IsConnected && !_disposed)
+            // nulls _client, which makes IsConnected false. A reconnect replaces _client, so a
+            // loop left over from the old connection neither reads from nor disconnects the new one.
+            var client = _client;
+            while (client == _client && IsConnected && !_disposed)
             {
                 try
                 {
@@ -273,7 +277,7 @@ namespace HeadlessCampaignServer.Network.Client
                     if (bytesRead == 0)
                     {
                         // Connection closed
-                        Disconnect("Server closed connection");
+                        if (client == _client) Disconnect("Server closed connection");
                         break;
                     }
 
@@ -304,7 +308,7 @@ namespace HeadlessCampaignServer.Network.Client
                         payload = ReadPayload(header.PayloadSize);
                         if (payload == null)
                         {
-                            Disconnect("Server closed connection");
+                            if (client == _client) Disconnect("Server closed connection");
                             break;
                         }
 
@@ -322,9 +326,9 @@ namespace HeadlessCampaignServer.Network.Client
                 }
                 catch (Exception ex)
                 {
-                    // After Dispose the socket close makes Read throw; the check keeps that
-                    // expected exception from being logged or disconnecting a second time.
-                    if (!_disposed)
+                    // After Dispose or Disconnect the socket close makes Read throw; the checks keep
+                    // that expected exception from being logged or disconnecting a second time.
+                    if (!_disposed && client == _client)
                     {
                         Log($"Receive error: {ex.Message}");
                         Disconnect("Connection error");
@@ -627,13 +631,16 @@ namespace HeadlessCampaignServer.Network.Client
         /// </summary>
         public void Disconnect(string reason = "User requested")
         {
-            // The state check makes Disconnect run once, whether it is reached from the receive
-            // thread, a server message or Dispose.
-            if (State == ClientState.Disconnected) return;
+            // The state check and set are made under one lock, so Disconnect runs once, whether it
+            // is reached from the receive thread, a server message, the user or Dispose.
+            lock (_disconnectLock)
+            {
+                if (State == ClientState.Disconnected) return;
 
-            // State is set before the goodbye message, and Send does not check State, so the
-            // Disconnect message is still written.
-            State = ClientState.Disconnected;
+                // State is set before the goodbye message, and Send does not check State, so the
+                // Disconnect message is still written.
+                State = ClientState.Disconnected;
+            }
 
             try
             {
@@ -745,7 +752,7 @@ namespace HeadlessCampaignServer.Network.Client
             _disposed = true;
 
             Disconnect("Disposing");
-            Instance = null;
+            if (Instance == this) Instance = null;
         }
     }
 }

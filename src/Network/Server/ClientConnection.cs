@@ -114,6 +114,14 @@ namespace HeadlessCampaignServer.Network.Server
                         return;
                     }
 
+                    // Los mensajes de un cliente caben en el buffer de recepción; uno mayor no se acumula
+                    if (header.PayloadSize > _receiveBuffer.Length)
+                    {
+                        Debug.Print($"[ClientConnection] Payload of {header.PayloadSize} bytes too large from {PlayerId}");
+                        Disconnect();
+                        return;
+                    }
+
                     // Leer payload si existe
                     if (header.PayloadSize > 0)
                     {
@@ -202,7 +210,12 @@ namespace HeadlessCampaignServer.Network.Server
                     }
 
                     var data = ms.ToArray();
-                    _stream.Write(data, 0, data.Length);
+                    // El bucle del servidor y los callbacks de recepción envían al mismo cliente;
+                    // el lock impide que dos mensajes se entremezclen en el stream
+                    lock (_stream)
+                    {
+                        _stream.Write(data, 0, data.Length);
+                    }
                 }
             }
             catch (Exception ex)

@@ -49,6 +49,9 @@ namespace HeadlessCampaignServer.Network.Server
             _clientIdToPlayerId = new ConcurrentDictionary<string, int>();
             // Accept pre-increments this, so the first PlayerId handed out is 2, not 1.
             _nextPlayerId = 1;
+            // Position updates are applied through the dispatcher, which the game thread drains.
+            if (MainThreadDispatcher.Instance == null)
+                new MainThreadDispatcher();
             // Last constructed instance wins; Dispose clears it back to null.
             Instance = this;
         }
@@ -305,8 +308,9 @@ namespace HeadlessCampaignServer.Network.Server
                     if ((object)party != null && party.IsActive)
                     {
                         Vec2 position = new Vec2(update.PosX, update.PosY);
-                        // This runs on the connection's receive callback, not on the loop thread.
-                        party.Position = new CampaignVec2(position, true);
+                        // This runs on the connection's receive callback, so the move is queued for
+                        // the game thread, which ticks the parties.
+                        MainThreadDispatcher.Instance?.Enqueue(() => party.Position = new CampaignVec2(position, true));
                     }
                 }
             }
