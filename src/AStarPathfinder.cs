@@ -268,9 +268,9 @@ namespace HeadlessCampaignServer
 
             // Convert to positions (downsample if too long)
             const int MAX_PATH_POINTS = 128;
-            // Long paths keep every Nth face: 300 faces gives rate 300 / 126 = 2, so at most 127
-            // face centres plus the end point.
-            int downsampleRate = path.Count > MAX_PATH_POINTS - 1 ? path.Count / (MAX_PATH_POINTS - 2) : 1;
+            // Long paths keep every Nth face: 300 faces gives rate 3 (300 / 127 rounded up), so at
+            // most 127 face centres plus the end point.
+            int downsampleRate = path.Count > MAX_PATH_POINTS - 1 ? (path.Count + MAX_PATH_POINTS - 2) / (MAX_PATH_POINTS - 1) : 1;
 
             int ptr = 0;
             // The loop stops at 127 points so the final slot is left for endPos; PathPoints must

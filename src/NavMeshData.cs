@@ -162,7 +162,7 @@ namespace HeadlessCampaignServer
         private void ComputeNeighbors()
         {
             // Faces count as neighbours when centres are closer than one and a half cells; with
-            // the default 10 that is under 15 units, which always lies inside the 3x3 block
+            // the default 10 that is under 15 units, which always lies inside the 5x5 block
             // checked.
             float threshold = _cellSize * 1.5f;
             
@@ -172,10 +172,10 @@ namespace HeadlessCampaignServer
                 var face = _navMesh.Faces[i];
                 var cell = GetCell(face.CenterX, face.CenterY);
                 
-                // Check 3x3 neighborhood
-                for (int dx = -1; dx <= 1; dx++)
+                // Check 5x5 neighborhood
+                for (int dx = -2; dx <= 2; dx++)
                 {
-                    for (int dy = -1; dy <= 1; dy++)
+                    for (int dy = -2; dy <= 2; dy++)
                     {
                         var neighborCell = (cell.Item1 + dx, cell.Item2 + dy);
                         if (_grid.ContainsKey(neighborCell))
@@ -223,8 +223,9 @@ namespace HeadlessCampaignServer
             float minDist = float.MaxValue;
             int bestFace = -1;
             
-            // Search in expanding rings
-            for (int radius = 0; radius <= 10 && bestFace < 0; radius++)
+            // Search in expanding rings until no further ring can hold a nearer face, since faces in
+            // ring r are at least r - 1 cells away
+            for (int radius = 0; radius <= 10 && (bestFace < 0 || minDist > (radius - 1) * _cellSize); radius++)
             {
                 for (int dx = -radius; dx <= radius; dx++)
                 {

@@ -81,7 +81,7 @@ namespace HeadlessCampaignServer.Combat
 
         /// <summary>
         /// Returns the first qualifying party in MobileParty.All order, not the nearest one. Empty,
-        /// inactive and disbanding parties are ignored.
+        /// inactive and disbanding parties, and those fought since the last clear, are ignored.
         /// </summary>
         private static MobileParty FindNearbyEnemy(MobileParty player)
         {
@@ -89,6 +89,7 @@ namespace HeadlessCampaignServer.Combat
             {
                 if (party == player) continue;
                 if (!party.IsActive || party.IsDisbanding) continue;
+                if (_recentlyFought.Contains((uint)party.Party.Index)) continue;
                 if (party.MemberRoster.TotalManCount <= 0) continue;
 
                 float dist = party.GetPosition2D.Distance(player.GetPosition2D);

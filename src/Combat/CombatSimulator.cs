@@ -194,6 +194,8 @@ namespace HeadlessCampaignServer.Combat
             result.TotalRounds = round;
             // Each round counts as half an hour. For example, 12 rounds gives 6 hours.
             result.BattleDurationHours = round * 0.5f; // Each round ≈ 30 minutes
+            TotalBattlesSimulated++;
+            TotalCasualties += result.AttackerCasualties + result.DefenderCasualties;
 
             // Calculate looting for the winner
             if (result.AttackerWon)

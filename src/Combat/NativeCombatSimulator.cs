@@ -64,9 +64,10 @@ namespace HeadlessCampaignServer.Combat
             TotalBattlesSimulated++;
 
             // Falls back to the legacy simulator when native mode is off, the campaign is not
-            // ready, or the native run throws.
+            // ready, or the native run throws; a map event the failed run opened is closed first.
             if (UseNativeSystem && CanUseNativeSystem())
             {
+                var eventBefore = attacker.MapEvent;
                 try
                 {
                     return SimulateBattleNative(attacker, defender);
@@ -77,6 +78,8 @@ namespace HeadlessCampaignServer.Combat
                         0, Debug.DebugColor.White, 17592186044416UL);
                     Debug.Print($"[HCS][NativeCombat] Stack: {ex.StackTrace}",
                         0, Debug.DebugColor.White, 17592186044416UL);
+                    if (attacker.MapEvent != eventBefore)
+                        attacker.MapEvent?.FinalizeEvent();
                 }
             }
 

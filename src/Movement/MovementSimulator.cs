@@ -83,8 +83,8 @@ namespace HeadlessCampaignServer.Movement
                 return false;
             }
 
-            // One entry per party ID; a new order replaces the previous position, destination and
-            // path.
+            // One entry per party ID; a new order replaces the previous position, destination,
+            // path and settlement or chase target.
             if (!_movements.TryGetValue(partyId, out var movement))
             {
                 movement = new PartyMovement { PartyId = partyId };
@@ -93,6 +93,8 @@ namespace HeadlessCampaignServer.Movement
 
             movement.Position = startPos;
             movement.Destination = destination;
+            movement.TargetSettlementId = 0;
+            movement.TargetPartyId = 0;
             // A speed of zero or less falls back to BaseSpeed.
             movement.Speed = speed > 0 ? speed : BaseSpeed;
 
@@ -318,8 +320,8 @@ namespace HeadlessCampaignServer.Movement
                     // Update destination if target moved significantly
                     if (targetPos.Distance(movement.Destination) > 10f)
                     {
-                        // StartMovement keeps the same entry and does not clear TargetPartyId, so
-                        // the chase continues; a failed path stops the chase.
+                        // StartMovement keeps the same entry but clears TargetPartyId, which is set
+                        // again so the chase continues; a failed path stops the chase.
                         StartMovement(movement.PartyId, movement.Position, targetPos, movement.Speed);
                         movement.TargetPartyId = targetState.Id;
                     }

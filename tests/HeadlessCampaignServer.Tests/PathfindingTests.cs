@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using TaleWorlds.Library;
 using Xunit;
 
 namespace HeadlessCampaignServer.Tests
@@ -52,6 +54,42 @@ namespace HeadlessCampaignServer.Tests
             Assert.Contains("Target: Aurelia at (150.0, 250.0)", goTo);
             Assert.Contains("Last point: (150.0, 250.0)", goTo);
             Assert.Contains("Settlement 'nowhere' not found!", game.Run("headless.goto nowhere"));
+        }
+
+        /// <summary>Writes a navmesh file (format of NavMeshData.LoadFromFile) with faces at the given centres.</summary>
+        private static NavMeshData Mesh(params (float x, float y)[] centres)
+        {
+            string path = Path.GetTempFileName();
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                foreach (uint word in new uint[] { 0x424E4C52, 1, (uint)centres.Length, 0 }) writer.Write(word);
+                foreach (float f in new[] { 0f, 0f, 2000f, 2000f, 0f }) writer.Write(f);
+                writer.Write(0u);
+                for (int i = 0; i < centres.Length; i++)
+                {
+                    foreach (int n in new[] { i, 1, 0 }) writer.Write(n);
+                    foreach (float f in new[] { centres[i].x, centres[i].y, 0f }) writer.Write(f);
+                }
+            }
+            var mesh = NavMeshData.LoadFromFile(path);
+            File.Delete(path);
+            return mesh;
+        }
+
+        [Fact]
+        public void SpatialIndexAndPathfinderKeepNearFacesAndLongPaths()
+        {
+            // Faces 0 and 1 sit in cells 0 and 1 of the query point (9, 5); faces 2 and 3 are 11 apart in cells 3 and 5.
+            var index = new SpatialIndex(Mesh((1, 5), (11, 5), (9, 39.5f), (9, 50.5f)));
+            Assert.Equal(1, index.GetNearestFace(9, 5).FaceIndex);
+            Assert.Contains(3, index.GetNeighbors(2));
+
+            // A chain of 200 faces 10 apart: the downsampled path keeps points along the whole chain.
+            var chain = Mesh(Enumerable.Range(0, 200).Select(i => (5f + 10 * i, 105f)).ToArray());
+            var path = new NavigationPath();
+            Assert.True(new AStarPathfinder(chain, new SpatialIndex(chain)).FindPath(0, 199, new Vec2(5, 105), new Vec2(1995, 105), path, null, 1f, 0, 0));
+            Assert.Equal(new Vec2(1995, 105), path.PathPoints[path.Size - 1]);
+            Assert.All(Enumerable.Range(1, path.Size - 1), i => Assert.True(path.PathPoints[i].Distance(path.PathPoints[i - 1]) <= 20f));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using HeadlessCampaignServer.Combat;
 using HeadlessCampaignServer.Economy;
+using HeadlessCampaignServer.Movement;
 using HeadlessCampaignServer.Persistence;
 using HeadlessCampaignServer.Sync;
 using TaleWorlds.CampaignSystem;
@@ -50,6 +51,11 @@ namespace HeadlessCampaignServer.Tests
             Assert.Contains("Status: MOVING", game.Run("D3"));
             Assert.Contains("Final pos: (250, 150)", game.Run("D4"));
             Assert.Contains("Moving: False", game.Run("D5"));
+            uint id = MobileParty.MainParty.Id.InternalValue;
+            Assert.True(MovementSimulator.Instance.StartMovement(id, new Vec2(250, 150), new Vec2(200, 200)));
+            var tick = MovementSimulator.Instance.SimulateTick(100f);
+            Assert.Contains(id, tick.ArrivedParties);
+            Assert.Empty(tick.SettlementArrivals);
             Assert.Contains(game.Run("D6"), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^Created \d+ movements in"));
             Assert.Equal(new Vec2(160, 260), MobileParty.MainParty.GetPosition2D);
         }
@@ -156,11 +162,37 @@ namespace HeadlessCampaignServer.Tests
             Assert.True(game.RunUntil(() => game.Printed("Battle over after")));
             Assert.True(pinecrest.MemberRoster.TotalManCount < 16);
             Assert.Contains(game.Run("O"), l => l.StartsWith("Target: Looters"));
+            CombatSimulator.Instance.ResetStats();
             Assert.Contains("Predefined battle tests complete (check log)", game.Run("L"));
+            Assert.Equal(6, CombatSimulator.Instance.TotalBattlesSimulated);
+            Assert.True(CombatSimulator.Instance.TotalCasualties > 0);
+            Assert.Equal(0, CombatSimulator.Instance.SimulateBattle(50, 50, defenderAdvantage: 0f).AttackerCasualties);
 
             foreach (var bandit in MobileParty.All.Where(p => p.IsBandit).ToList()) DestroyPartyAction.Apply(null, bandit);
             Assert.Contains("No enemy party found", game.Run("K"));
             Assert.Contains(game.Run("J"), l => l.StartsWith("Combat DryRun: "));
+        }
+
+        [Fact]
+        public void AutoEngageMovesOnToAnotherEnemyInRange()
+        {
+            using var game = StartMap();
+            AutoEngage.Enabled = false;
+            AutoEngage.CooldownSeconds = 0;
+            AutoEngage.EngageDistance = 3f;
+            var player = MobileParty.MainParty;
+            player.MemberRoster.AddToCounts(MBObjectManager.Instance.GetObject<CharacterObject>("empire_legionary"), 60);
+            var aurelia = MobileParty.All.First(p => p.StringId == "looters_aurelia");
+            var oakvale = MobileParty.All.First(p => p.StringId == "looters_oakvale");
+            game.Run("Q");
+            game.Run();
+            // The first enemy survives (or is made up again) and stays listed first within range.
+            if (aurelia.MemberRoster.TotalManCount == 0) aurelia.MemberRoster.AddToCounts(MBObjectManager.Instance.GetObject<CharacterObject>("looter"), 5);
+            oakvale.Position = player.Position;
+            int battles = AutoEngage.TotalAutoEngagements;
+            game.Run();
+            AutoEngage.Enabled = false;
+            Assert.Equal(battles + 1, AutoEngage.TotalAutoEngagements);
         }
 
         [Fact]
