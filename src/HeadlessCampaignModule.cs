@@ -378,13 +378,13 @@ namespace HeadlessCampaignServer
             }
             
             // [ = Start background loop
-            if (Input.IsKeyPressed(InputKey.OpenBraces))
+            if (Input.IsKeyPressed(InputKey.OpenBraces) && !(Input.IsKeyDown(InputKey.LeftShift) || Input.IsKeyDown(InputKey.RightShift)))
             {
                 HeadlessCampaignServer.Network.NetworkTest.StartLoop();
             }
             
             // ] = Stop background loop
-            if (Input.IsKeyPressed(InputKey.CloseBraces))
+            if (Input.IsKeyPressed(InputKey.CloseBraces) && !(Input.IsKeyDown(InputKey.LeftShift) || Input.IsKeyDown(InputKey.RightShift)))
             {
                 HeadlessCampaignServer.Network.NetworkTest.StopLoop();
             }
@@ -407,14 +407,14 @@ namespace HeadlessCampaignServer
                 HeadlessCampaignServer.Sync.ApplicatorTest.TestApplyPosition();
             }
             
-            // [ = Toggle ApplyToGame
-            if (Input.IsKeyPressed(InputKey.OpenBraces))
+            // Shift+[ = Toggle ApplyToGame
+            if (Input.IsKeyPressed(InputKey.OpenBraces) && (Input.IsKeyDown(InputKey.LeftShift) || Input.IsKeyDown(InputKey.RightShift)))
             {
                 HeadlessCampaignServer.Network.Client.ClientTest.ToggleApply();
             }
             
-            // ] = Force apply state
-            if (Input.IsKeyPressed(InputKey.CloseBraces))
+            // Shift+] = Force apply state
+            if (Input.IsKeyPressed(InputKey.CloseBraces) && (Input.IsKeyDown(InputKey.LeftShift) || Input.IsKeyDown(InputKey.RightShift)))
             {
                 HeadlessCampaignServer.Network.Client.ClientTest.ForceApply();
             }
@@ -535,6 +535,10 @@ namespace HeadlessCampaignServer
             if (_headlessModeEnabled)
             {
                 _harmony?.UnpatchAll("HeadlessCampaignServer");
+            }
+            else
+            {
+                _harmony?.UnpatchAll("HeadlessCampaignServer.Client");
             }
             
             Debug.Print("[HeadlessCampaignServer] Module unloaded", 0, Debug.DebugColor.White, 17592186044416UL);

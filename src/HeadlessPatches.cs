@@ -638,6 +638,7 @@ namespace HeadlessCampaignServer
             try
             {
                 var wt = typeof(DefaultMapWeatherModel);
+                bool getterPatched = false;
                 foreach (var m in wt.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                 {
                     try
@@ -650,6 +651,7 @@ namespace HeadlessCampaignServer
                             TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] {m.Name} patched OK (DeclaringType={m.DeclaringType.Name})",
                                 0, TaleWorlds.Library.Debug.DebugColor.White, 17592186044416UL);
                             patched++;
+                            getterPatched = true;
                         }
                         else if (m.Name == "GetWeatherEventInPosition")
                         {
@@ -668,9 +670,9 @@ namespace HeadlessCampaignServer
                     }
                 }
 
-                // AccessTools fallback for the getter
+                // AccessTools fallback for the getter, when the loop above did not patch it
                 var getter = AccessTools.Method(wt, "get_WeatherUpdateFrequency");
-                if (getter != null)
+                if (getter != null && !getterPatched)
                 {
                     try
                     {
@@ -680,7 +682,7 @@ namespace HeadlessCampaignServer
                             0, TaleWorlds.Library.Debug.DebugColor.White, 17592186044416UL);
                         patched++;
                     }
-                    catch { }
+                    catch { failed++; }
                 }
             }
             catch (Exception ex)

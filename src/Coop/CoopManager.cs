@@ -155,15 +155,26 @@ namespace HeadlessCampaignServer.Coop
         {
             Debug.Print($"[CoopManager] Client {client.PlayerId} ({client.PlayerName}) connected", 0, Debug.DebugColor.White);
 
-            // Priority: MainParty (first client) > Player's own party > Existing lord party
+            // Priority: Returning player's party > MainParty (first client) > Player's own party > Existing lord party
 
             MobileParty assignedParty = null;
 
+            // A returning player (same ClientId) gets back the party the registry holds for them,
+            // taken from the connection it was mapped to before.
+            var session = !string.IsNullOrEmpty(client.ClientId) ? PlayerRegistry.Instance.GetPlayer(client.ClientId) : null;
+            var ownParty = session != null ? MobileParty.All.FirstOrDefault(p => p.Id.InternalValue == session.PartyId) : null;
+            if (ownParty != null && ownParty.IsActive)
+            {
+                if (_partyToClient.TryGetValue(session.PartyId, out int oldPlayerId))
+                    _clientToParty.Remove(oldPlayerId);
+                _partyToClient.Remove(session.PartyId);
+                assignedParty = ownParty;
+            }
             // Only the very first assignment can take MainParty: the check is on an empty party
             // map, not on whether MainParty is free, so once it is taken every later client gets a
             // created party. Nothing ever removes entries from the maps on disconnect, so the
             // count never drops back to zero while the server runs.
-            if (MobileParty.MainParty != null && _partyToClient.Count == 0)
+            else if (MobileParty.MainParty != null && _partyToClient.Count == 0)
             {
                 // First client gets MainParty
                 assignedParty = MobileParty.MainParty;
@@ -180,7 +191,7 @@ namespace HeadlessCampaignServer.Coop
                 PlayerPartyFactory.CharacterData charData = null;
                 
                 // Only use player's character data if it was provided
-                if (!string.IsNullOrEmpty(client.CultureId))
+                if (!string.IsNullOrEmpty(client.CultureId) || !string.IsNullOrEmpty(client.HeroName))
                 {
                     charData = new PlayerPartyFactory.CharacterData
                     {
@@ -397,8 +408,8 @@ namespace HeadlessCampaignServer.Coop
                     0, Debug.DebugColor.White);
             }
 
-            // The client-to-party maps are kept on disconnect, so a reconnect under the same
-            // PlayerId still resolves to the frozen party through GetClientParty.
+            // The client-to-party maps are kept on disconnect, and a reconnect under the same
+            // ClientId is given the frozen party back in OnClientConnected.
             PlayerRegistry.Instance.PlayerDisconnected(client.ClientId);
         }
 
@@ -620,10 +631,6 @@ namespace HeadlessCampaignServer.Coop
                 {
                     if (existingClient.PlayerId == newClient.PlayerId) continue;
                     if (!existingClient.IsConnected) continue;
-                    // Clients without a culture were built from random defaults, and their party
-                    // is not shared on catch-up, matching the character-data check made when they
-                    // connected.
-                    if (string.IsNullOrEmpty(existingClient.CultureId)) continue;
 
                     var existingParty = GetClientParty(existingClient.PlayerId);
                     // Frozen or destroyed parties and MainParty are left out so the new client

@@ -261,6 +261,8 @@ namespace HeadlessCampaignServer.Coop
                     // This overwrites the spawn fields on the stored message, so any later rebuild
                     // for this player starts from the latest reported position.
                     data.SpawnX = entry.PosX; data.SpawnY = entry.PosY;
+                    // The lost ghost, if any, is dropped first so its id leaves the ghost set.
+                    DestroyGhostParty(entry.PlayerId);
                     var newGhost = CreateLordPartyForRemotePlayer(data);
                     if (newGhost != null)
                     {

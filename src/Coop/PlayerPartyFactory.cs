@@ -71,12 +71,12 @@ namespace HeadlessCampaignServer.Coop
                 }
 
                 // --- Step 0: Determine culture from player data or fallback ---
-                bool hasPlayerData = data != null && !string.IsNullOrEmpty(data.CultureId);
+                bool hasPlayerData = data != null;
 
                 // Culture stays null when CultureId is missing or names no loaded culture, and
                 // either case falls through to a random pick below.
                 CultureObject culture = null;
-                if (hasPlayerData)
+                if (hasPlayerData && !string.IsNullOrEmpty(data.CultureId))
                 {
                     culture = MBObjectManager.Instance.GetObject<CultureObject>(data.CultureId);
                     if (culture != null)
@@ -266,10 +266,10 @@ namespace HeadlessCampaignServer.Coop
 
                 var position = new CampaignVec2(spawnPoint, true);
 
-                // The party id is built from the name alone, without the random suffix, so two
-                // players with the same name produce the same party id.
+                // The party id ends in the hero's object id, so two players with the same name
+                // still get different party ids.
                 MobileParty party = LordPartyComponent.CreateLordParty(
-                    "player_" + safeName,
+                    "player_" + safeName + "_" + hero.Id.InternalValue,
                     hero,
                     position,
                     0f,

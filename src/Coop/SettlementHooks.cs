@@ -80,11 +80,12 @@ namespace HeadlessCampaignServer.Coop
 
         /// <summary>
         /// The native save and the snapshot saves run in separate try blocks, so one failing does
-        /// not stop the other. The green message is shown either way.
+        /// not stop the other. The green message is shown only when both succeeded.
         /// </summary>
         private void PerformAutoSave(Settlement settlement)
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
+            bool failed = false;
 
             // Save via Bannerlord's native save system
             try
@@ -99,6 +100,7 @@ namespace HeadlessCampaignServer.Coop
             catch (Exception ex)
             {
                 Debug.Print($"[AutoSave] Bannerlord save failed: {ex.Message}", 0, Debug.DebugColor.Red);
+                failed = true;
             }
 
             try
@@ -109,6 +111,7 @@ namespace HeadlessCampaignServer.Coop
             catch (Exception ex)
             {
                 Debug.Print($"[AutoSave] Custom snapshot save failed: {ex.Message}", 0, Debug.DebugColor.Red);
+                failed = true;
             }
 
             sw.Stop();
@@ -116,8 +119,8 @@ namespace HeadlessCampaignServer.Coop
                         0, Debug.DebugColor.Red);
 
             InformationManager.DisplayMessage(new InformationMessage(
-                $"Game saved at {settlement.Name}",
-                Colors.Green));
+                failed ? $"Save failed at {settlement.Name}" : $"Game saved at {settlement.Name}",
+                failed ? Colors.Red : Colors.Green));
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
 using TaleWorlds.ObjectSystem;
@@ -106,6 +108,8 @@ namespace HeadlessCampaignServer.Economy
                     {
                         Hero.MainHero.ChangeHeroGold(-totalPrice);
                         settlement.Town.ChangeGold(totalPrice);
+                        MoveItems(settlement.ItemRoster, MobileParty.MainParty.ItemRoster, cmd.CategoryId, cmd.Quantity);
+                        marketState.SetCategoryData(cmd.CategoryId, MarketExtractor.ExtractFromTown(settlement.Town).GetCategoryData(cmd.CategoryId).Value);
                         
                         Debug.Print($"[TradeHandler] EXECUTED: Bought {cmd.Quantity}x for {totalPrice}");
                         result.NewPlayerGold = Hero.MainHero.Gold;
@@ -184,6 +188,15 @@ namespace HeadlessCampaignServer.Economy
                     return result;
                 }
 
+                int held = CountItems(MobileParty.MainParty.ItemRoster, cmd.CategoryId);
+                if (held < cmd.Quantity)
+                {
+                    result.Status = TradeStatus.InsufficientStock;
+                    result.ErrorMessage = $"Not enough in inventory. Held: {held}";
+                    FailedTrades++;
+                    return result;
+                }
+
                 int pricePerUnit = itemInfo.Value.SellPrice;
                 int totalPrice = checked(pricePerUnit * cmd.Quantity);
                 result.PricePerUnit = pricePerUnit;
@@ -215,6 +228,8 @@ namespace HeadlessCampaignServer.Economy
                     {
                         Hero.MainHero.ChangeHeroGold(totalPrice);
                         settlement.Town.ChangeGold(-totalPrice);
+                        MoveItems(MobileParty.MainParty.ItemRoster, settlement.ItemRoster, cmd.CategoryId, cmd.Quantity);
+                        marketState.SetCategoryData(cmd.CategoryId, MarketExtractor.ExtractFromTown(settlement.Town).GetCategoryData(cmd.CategoryId).Value);
                         
                         Debug.Print($"[TradeHandler] EXECUTED: Sold {cmd.Quantity}x for {totalPrice}");
                         result.NewPlayerGold = Hero.MainHero.Gold;
@@ -251,6 +266,39 @@ namespace HeadlessCampaignServer.Economy
         private Settlement FindSettlement(uint settlementId)
         {
             return Settlement.All.FirstOrDefault(s => s.Id.InternalValue == settlementId);
+        }
+
+        /// <summary>
+        /// Count the items of a market category in a roster
+        /// </summary>
+        private static int CountItems(ItemRoster roster, uint categoryId)
+        {
+            int count = 0;
+            for (int i = 0; i < roster.Count; i++)
+            {
+                var element = roster.GetElementCopyAtIndex(i);
+                if (MarketExtractor.GetCategoryId(element.EquipmentElement.Item?.ItemCategory?.StringId) == categoryId)
+                    count += element.Amount;
+            }
+            return count;
+        }
+
+        /// <summary>
+        /// Move up to quantity items of a market category from one roster to another
+        /// </summary>
+        private static void MoveItems(ItemRoster from, ItemRoster to, uint categoryId, int quantity)
+        {
+            // Backwards, since an element whose amount drops to zero leaves the roster
+            for (int i = from.Count - 1; i >= 0 && quantity > 0; i--)
+            {
+                var element = from.GetElementCopyAtIndex(i);
+                if (MarketExtractor.GetCategoryId(element.EquipmentElement.Item?.ItemCategory?.StringId) != categoryId)
+                    continue;
+                int amount = Math.Min(element.Amount, quantity);
+                from.AddToCounts(element.EquipmentElement, -amount);
+                to.AddToCounts(element.EquipmentElement, amount);
+                quantity -= amount;
+            }
         }
 
         /// <summary>

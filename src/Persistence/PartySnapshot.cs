@@ -160,7 +160,7 @@ namespace HeadlessCampaignServer.Persistence
                 }
                 
                 // Restore items
-                if (party.ItemRoster != null && Items.Count > 0)
+                if (party.ItemRoster != null)
                 {
                     RestoreItemRoster(party.ItemRoster, Items);
                 }

@@ -142,9 +142,9 @@ namespace HeadlessCampaignServer.Persistence
             // Save metadata
             bool success = ServerStatePersistence.Instance.SaveServerState("quicksave");
             
-            // Save snapshots
-            SavePartySnapshots();
-            SaveHeroSnapshots();
+            // Save snapshots; the save counts as failed when either file is not written
+            success &= SavePartySnapshots();
+            success &= SaveHeroSnapshots();
             
             if (success)
             {
@@ -168,12 +168,12 @@ namespace HeadlessCampaignServer.Persistence
             bool success = ServerStatePersistence.Instance.LoadServerState("quicksave");
             
             // Load snapshots
-            LoadPartySnapshots();
-            LoadHeroSnapshots();
+            bool partyLoaded = LoadPartySnapshots();
+            bool heroLoaded = LoadHeroSnapshots();
             
-            // Apply snapshots to game
-            bool partyRestored = PartySnapshotManager.LoadPlayerParty();
-            bool heroRestored = HeroSnapshotManager.LoadMainHero();
+            // Apply snapshots to game; a snapshot file that failed to load is not applied
+            bool partyRestored = partyLoaded && PartySnapshotManager.LoadPlayerParty();
+            bool heroRestored = heroLoaded && HeroSnapshotManager.LoadMainHero();
             
             // Hero restore failing does not change the headline message, only whether the extra
             // skills line is shown.
@@ -205,7 +205,7 @@ namespace HeadlessCampaignServer.Persistence
         /// <summary>
         /// Save party snapshots to file
         /// </summary>
-        private static void SavePartySnapshots()
+        private static bool SavePartySnapshots()
         {
             try
             {
@@ -213,17 +213,19 @@ namespace HeadlessCampaignServer.Persistence
                 var path = Path.Combine(ServerStatePersistence.Instance.SaveDirectory, "party_snapshots.bin");
                 File.WriteAllBytes(path, data);
                 Debug.Print($"[PersistenceTest] Saved {PartySnapshotManager.Count} party snapshots");
+                return true;
             }
             catch (Exception ex)
             {
                 Debug.Print($"[PersistenceTest] Snapshot save error: {ex.Message}");
+                return false;
             }
         }
         
         /// <summary>
         /// Load party snapshots from file
         /// </summary>
-        private static void LoadPartySnapshots()
+        private static bool LoadPartySnapshots()
         {
             try
             {
@@ -234,17 +236,19 @@ namespace HeadlessCampaignServer.Persistence
                     var data = File.ReadAllBytes(path);
                     PartySnapshotManager.DeserializeAll(data);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Debug.Print($"[PersistenceTest] Party snapshot load error: {ex.Message}");
+                return false;
             }
         }
         
         /// <summary>
         /// Save hero snapshots to file
         /// </summary>
-        private static void SaveHeroSnapshots()
+        private static bool SaveHeroSnapshots()
         {
             try
             {
@@ -252,17 +256,19 @@ namespace HeadlessCampaignServer.Persistence
                 var path = Path.Combine(ServerStatePersistence.Instance.SaveDirectory, "hero_snapshots.bin");
                 File.WriteAllBytes(path, data);
                 Debug.Print($"[PersistenceTest] Saved {HeroSnapshotManager.Count} hero snapshots");
+                return true;
             }
             catch (Exception ex)
             {
                 Debug.Print($"[PersistenceTest] Hero snapshot save error: {ex.Message}");
+                return false;
             }
         }
         
         /// <summary>
         /// Load hero snapshots from file
         /// </summary>
-        private static void LoadHeroSnapshots()
+        private static bool LoadHeroSnapshots()
         {
             try
             {
@@ -272,10 +278,12 @@ namespace HeadlessCampaignServer.Persistence
                     var data = File.ReadAllBytes(path);
                     HeroSnapshotManager.DeserializeAll(data);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Debug.Print($"[PersistenceTest] Hero snapshot load error: {ex.Message}");
+                return false;
             }
         }
         

@@ -384,6 +384,8 @@ namespace HeadlessCampaignServer.Persistence
         /// </summary>
         public bool DeleteSave(string name)
         {
+            if (!_initialized) Initialize();
+            
             var filepath = Path.Combine(SaveDirectory, $"{name}.hcs");
             if (File.Exists(filepath))
             {

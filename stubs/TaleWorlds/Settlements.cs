@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.Localization;
@@ -31,6 +32,9 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public float SettlementHitPoints => 1f;
         public Vec2 GetPosition2D { get; internal set; }
 
+        /// <summary>The goods the settlement holds; a town's market sells from them.</summary>
+        public ItemRoster ItemRoster { get; } = new ItemRoster();
+
         /// <summary>One ratio per wall section, for fortifications only.</summary>
         public MBList<float> SettlementWallSectionHitPointsRatioList =>
             IsFortification ? new MBList<float> { 1f, 1f, 1f } : null;
@@ -48,14 +52,23 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public int InStoreValue;
     }
 
-    /// <summary>Stock, supply and demand per item category of one town.</summary>
+    /// <summary>Supply and demand per item category of one town; the stock is counted from the town's goods.</summary>
     public class TownMarketData
     {
         internal readonly Dictionary<ItemCategory, ItemData> Categories = new Dictionary<ItemCategory, ItemData>();
+        internal ItemRoster Goods;
 
         public ItemData GetCategoryData(ItemCategory itemCategory)
         {
-            return Categories.TryGetValue(itemCategory, out var data) ? data : default;
+            var data = Categories.TryGetValue(itemCategory, out var found) ? found : default;
+            data.InStore = 0;
+            for (int i = 0; i < (Goods?.Count ?? 0); i++)
+            {
+                var element = Goods.GetElementCopyAtIndex(i);
+                if (element.EquipmentElement.Item.ItemCategory == itemCategory) data.InStore += element.Amount;
+            }
+            data.InStoreValue = data.InStore * itemCategory.BaseValue;
+            return data;
         }
 
         /// <summary>Demand over supply, within half to three times.</summary>

@@ -294,11 +294,13 @@ namespace TaleWorlds.CampaignSystem
                 {
                     var town = new Town { Settlement = settlement, Prosperity = s.Prosperity, FoodStocks = s.Food, Loyalty = s.Loyalty, Security = s.Security };
                     town.ChangeGold(s.Gold);
+                    town.MarketData.Goods = settlement.ItemRoster;
                     foreach (var entry in s.Market ?? new Dictionary<string, float[]>())
                     {
                         var category = objects.GetObject<ItemCategory>(entry.Key);
-                        int stock = (int)entry.Value[0];
-                        town.MarketData.Categories[category] = new ItemData { InStore = stock, Supply = entry.Value[1], Demand = entry.Value[2], InStoreValue = stock * category.BaseValue };
+                        var item = objects.GetObjectTypeList<ItemObject>().First(i => i.ItemCategory == category);
+                        settlement.ItemRoster.AddToCounts(new EquipmentElement(item), (int)entry.Value[0]);
+                        town.MarketData.Categories[category] = new ItemData { Supply = entry.Value[1], Demand = entry.Value[2] };
                     }
                     settlement.Town = town;
                 }

@@ -88,15 +88,15 @@ namespace HeadlessCampaignServer.Tests
             Assert.True(game.RunUntil(() => game.Printed("Deltas: 10, sync:"), 15));
             Assert.Contains("State: Connected", game.Run("BackSpace"));
 
-            Assert.Contains("=== STATE APPLY: ON ===", game.Run("OpenBraces"));
+            Assert.Contains("=== STATE APPLY: ON ===", game.Run("Shift+OpenBraces"));
             NetworkTest.StopLoop();
             var lord = MobileParty.All.First(p => p.IsLordParty && p != MobileParty.MainParty);
             var server = ClientStateSync.Instance.AllParties.First(p => p.Id == lord.Id.InternalValue);
             lord.Position = new CampaignVec2(new Vec2(server.PosX + 100, server.PosY), true);
-            Assert.Contains("=== FORCE STATE UPDATE ===", game.Run("CloseBraces"));
+            Assert.Contains("=== FORCE STATE UPDATE ===", game.Run("Shift+CloseBraces"));
             Assert.True(lord.GetPosition2D.Distance(new Vec2(server.PosX, server.PosY)) < 5f);
 
-            Assert.Contains("AI unlocked, local game running independently", game.Run("OpenBraces"));
+            Assert.Contains("AI unlocked, local game running independently", game.Run("Shift+OpenBraces"));
         }
 
         [Fact]

@@ -62,6 +62,11 @@ namespace HeadlessCampaignServer.Tests
             int gold;
             using (var first = StartServer())
             {
+                var blocked = Path.Combine(AppContext.BaseDirectory, "Saves", "CoopCampaign.sav");
+                Directory.CreateDirectory(blocked);
+                try { Assert.Contains("Save failed at Castle Ironwall", first.Run("enter Castle Ironwall")); }
+                finally { Directory.Delete(blocked); }
+                first.Run("leave");
                 Hero.MainHero.ChangeHeroGold(777);
                 gold = Hero.MainHero.Gold;
                 Assert.Contains("Game saved at Aurelia", first.Run("enter Aurelia"));
@@ -105,6 +110,12 @@ namespace HeadlessCampaignServer.Tests
             using var again = new ProtocolClient();
             again.Handshake("client-a");
             Assert.True(game.Printed("Reconnection detected for ClientId client-a"));
+
+            using var d = new ProtocolClient();
+            d.Handshake("client-d", heroName: "Brenna");
+            var twin = Party(PartyAssignmentMessage.Deserialize(d.WaitFor(MessageType.PartyAssignment)).PartyId);
+            Assert.Equal(("Brenna", "Brenna Clan"), (twin.LeaderHero.Name.ToString(), twin.LeaderHero.Clan.Name.ToString()));
+            Assert.NotEqual(party.StringId, twin.StringId);
         }
 
         [Fact]
@@ -182,6 +193,9 @@ namespace HeadlessCampaignServer.Tests
                 Assert.Equal(4, PlayerLeftMessage.Deserialize(a.WaitFor(MessageType.PlayerLeft)).PlayerId);
                 Assert.True(AiLocked(Party(bParty)) && Party(bParty).IsActive);
                 Assert.False(PlayerRegistry.Instance.GetPlayer("client-b").IsOnline);
+                using var back = new ProtocolClient();
+                back.Handshake("client-b");
+                Assert.Equal(bParty, PartyAssignmentMessage.Deserialize(back.WaitFor(MessageType.PartyAssignment)).PartyId);
             }
 
             var heartbeat = a.WaitFor(MessageType.Heartbeat, 7);

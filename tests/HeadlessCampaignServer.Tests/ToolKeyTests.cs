@@ -72,7 +72,9 @@ namespace HeadlessCampaignServer.Tests
             Assert.Contains("Server started on port 7210", game.Run("D7"));
             Assert.Contains("Running: True", game.Run("D9"));
             Assert.Contains("Ack: Success=True, PlayerId=2", game.Run("D0"));
-            Assert.Contains("Loop started: 2 ticks/sec", game.Run("OpenBraces"));
+            var loop = game.Run("OpenBraces");
+            Assert.Contains("Loop started: 2 ticks/sec", loop);
+            Assert.DoesNotContain("=== STATE APPLY: ON ===", loop);
             Assert.Contains("State updated: 12 parties, 15 settlements", game.Run("BackSlash"));
             Assert.Contains(game.Run("CloseBraces"), l => l.StartsWith("Loop stopped at tick "));
             Assert.Contains("Server stopped", game.Run("D8"));
@@ -109,7 +111,10 @@ namespace HeadlessCampaignServer.Tests
             int heroGold = hero.Gold, townGold = town.Gold;
             game.Run("Y");
             Assert.Equal((heroGold - 15, townGold + 15), (hero.Gold, town.Gold));
+            Assert.Contains(game.Run("M"), l => l.Contains("Stock:119 Buy:15"));
             game.Run("U");
+            Assert.Equal((heroGold - 5, townGold + 5), (hero.Gold, town.Gold));
+            Assert.Contains(game.Run("U"), l => l.Contains("InsufficientStock - Not enough in inventory. Held: 0"));
             Assert.Equal((heroGold - 5, townGold + 5), (hero.Gold, town.Gold));
             game.Run("T");
             game.Run("Y");
