@@ -9,6 +9,7 @@ using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
+using HeadlessCampaignServer.Persistence;
 using HeadlessCampaignServer.Sync;
 
 namespace HeadlessCampaignServer.Combat
@@ -134,6 +135,10 @@ namespace HeadlessCampaignServer.Combat
             // Head counts are taken before the event is created, since they are needed for the
             // remaining-troop figures later.
             int defenderInitialStrength = defender.MemberRoster.TotalManCount;
+            // In dry run both parties are taken as they are now and put back once the event is
+            // closed, since the rounds and finalization change their rosters.
+            var attackerBefore = DryRunMode ? PartySnapshot.FromParty(attacker) : null;
+            var defenderBefore = DryRunMode ? PartySnapshot.FromParty(defender) : null;
 
             // Create battle using native FieldBattleEvent
             var mapEvent = FieldBattleEventComponent.CreateFieldBattleEvent(attacker.Party, defender.Party).MapEvent;
@@ -222,8 +227,9 @@ namespace HeadlessCampaignServer.Combat
             // Finalize event (after collecting results)
             try
             {
-                // Finalization lets the game close the event and apply its own consequences; a
-                // failure here is logged and the collected result is still returned.
+                // Finalization lets the game close the event and apply its own consequences (undone
+                // below in dry run); a failure here is logged and the collected result is still
+                // returned.
                 mapEvent.FinalizeEvent();
                 Debug.Print("[HCS][NativeCombat] MapEvent finalized",
                     0, Debug.DebugColor.White, 17592186044416UL);
@@ -234,6 +240,8 @@ namespace HeadlessCampaignServer.Combat
                     0, Debug.DebugColor.White, 17592186044416UL);
                 // Continue anyway - results are collected
             }
+            attackerBefore?.ApplyToParty(attacker);
+            defenderBefore?.ApplyToParty(defender);
 
             Debug.Print($"[HCS][NativeCombat] Result: {result}",
                 0, Debug.DebugColor.White, 17592186044416UL);

@@ -142,6 +142,10 @@ namespace HeadlessCampaignServer.Tests
             var looters = MobileParty.All.First(p => p.StringId == "looters_aurelia");
             int playerMen = player.MemberRoster.TotalManCount;
 
+            if (!NativeCombatSimulator.Instance.DryRunMode) game.Run("J");
+            Assert.True(NativeCombatSimulator.Instance.SimulateBattle(player, looters).DefenderCasualties > 0);
+            Assert.Equal((playerMen, 12), (player.MemberRoster.TotalManCount, looters.MemberRoster.TotalManCount));
+
             var engage = game.Run("Q");
             Assert.Contains("Auto-Engage: ON", engage);
             game.Run();
