@@ -6,7 +6,7 @@ using TaleWorlds.CampaignSystem.Settlements;
 namespace HeadlessCampaignServer.Economy
 {
     /// <summary>
-    /// Test utilities for Phase 7 economy extraction and trade.
+    /// Test utilities for economy extraction and trade.
     /// </summary>
     public static class EconomyTest
     {

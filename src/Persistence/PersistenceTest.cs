@@ -11,7 +11,7 @@ using TaleWorlds.Library;
 namespace HeadlessCampaignServer.Persistence
 {
     /// <summary>
-    /// WORK ORDER 4.5: Test harness for persistence
+    /// Test harness for persistence
     /// Hotkeys: F9=Save, Shift+F9=Load, Ctrl+F9=Status
     /// </summary>
     public static class PersistenceTest
@@ -117,7 +117,7 @@ namespace HeadlessCampaignServer.Persistence
         }
         
         /// <summary>
-        /// Quick save - WORK ORDER 4.5: Full snapshot save
+        /// Quick save - full snapshot save
         /// </summary>
         public static void QuickSave()
         {
@@ -157,7 +157,7 @@ namespace HeadlessCampaignServer.Persistence
         }
         
         /// <summary>
-        /// Quick load - WORK ORDER 4.5: Full snapshot restore
+        /// Quick load - full snapshot restore
         /// </summary>
         public static void QuickLoad()
         {

@@ -11,8 +11,8 @@ namespace HeadlessCampaignServer.Network.Client
 {
     /// <summary>
     /// Client-side test commands for state sync.
-    /// Phase 1: Receives state snapshots with logging only.
-    /// Phase 2: Can optionally apply state via SafeStateApplicator.
+    /// Receives state snapshots with logging,
+    /// and can optionally apply state via SafeStateApplicator.
     /// </summary>
     public static class ClientTest
     {
@@ -56,7 +56,7 @@ namespace HeadlessCampaignServer.Network.Client
                 _client = new NetworkClient();
                 _stateSync = new ClientStateSync();
 
-                // Phase 2: Ensure applicator is ready
+                // Ensure applicator is ready
                 EnsureApplicator();
 
                 // Collect character data from player's campaign state BEFORE connecting
@@ -113,7 +113,7 @@ namespace HeadlessCampaignServer.Network.Client
                         $"{_stateSync?.MarketCount ?? 0} markets",
                         Colors.Cyan);
 
-                    // Phase 2: Apply on full snapshots
+                    // Apply on full snapshots
                     if (_applyEnabled)
                     {
                         // The delta handler below also calls ApplyFullState, so each delta
@@ -130,7 +130,7 @@ namespace HeadlessCampaignServer.Network.Client
                         SafeStateApplicator.Instance?.InvalidateCache();
                     }
 
-                    // Phase 2: Hide assigned party proxy
+                    // Hide assigned party proxy
                     if (_assignedServerPartyId != 0)
                     {
                         HideAssignedParty(_assignedServerPartyId);
@@ -144,7 +144,7 @@ namespace HeadlessCampaignServer.Network.Client
 
                     _stateSync?.ApplyDelta(data, _client.ServerTick);
 
-                    // Phase 2: Apply on deltas
+                    // Apply on deltas
                     if (_applyEnabled)
                     {
                         SafeStateApplicator.Instance?.ApplyFullState(_stateSync!);
@@ -230,7 +230,7 @@ namespace HeadlessCampaignServer.Network.Client
                         ShowMessage($"=== PARTY ASSIGNED ===", Colors.Magenta);
                         ShowMessage($"Server party: {assignment.PartyName} (ID: {assignment.PartyId})", Colors.Green);
 
-                        // Phase 2: Set assigned party ID for proxy conversion
+                        // Set assigned party ID for proxy conversion
                         if (SafeStateApplicator.Instance != null)
                             SafeStateApplicator.Instance.AssignedPartyId = assignment.PartyId;
 
@@ -398,7 +398,7 @@ namespace HeadlessCampaignServer.Network.Client
                     _stateSync.DesyncCount > 0 ? Colors.Yellow : Colors.Green);
             }
 
-            // Phase 2: Show applicator stats
+            // Show applicator stats
             var applicator = SafeStateApplicator.Instance;
             if (applicator != null)
             {
