@@ -180,11 +180,11 @@ namespace HeadlessCampaignServer.Network
                 
                 // Recibir respuesta
                 var buffer = new byte[65536];
-                var bytesRead = networkStream.ReadAtLeast(buffer.AsSpan(0, 13), 13, false);
+                var bytesRead = networkStream.ReadAtLeast(buffer.AsSpan(0, MessageHeader.HeaderSize), MessageHeader.HeaderSize, false);
                 
-                if (bytesRead == 13)
+                if (bytesRead == MessageHeader.HeaderSize)
                 {
-                    using (var ms = new System.IO.MemoryStream(buffer, 0, 13))
+                    using (var ms = new System.IO.MemoryStream(buffer, 0, MessageHeader.HeaderSize))
                     using (var reader = new System.IO.BinaryReader(ms))
                     {
                         var recvHeader = MessageHeader.Read(reader);

@@ -7,6 +7,7 @@ using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Localization;
+using HeadlessCampaignServer.Network.Protocol;
 
 namespace HeadlessCampaignServer.Sync
 {
@@ -281,7 +282,7 @@ namespace HeadlessCampaignServer.Sync
                 // Layout: type byte, uint32 version, int64 tick, then four sections of int32 count
                 // followed by that many records, each with a one-byte entity tag (1 party, 2
                 // settlement, 3 hero, 6 market). DeserializeFullSnapshot reads this same order.
-                writer.Write((byte)0x10);
+                writer.Write((byte)MessageType.FullSnapshot);
                 writer.Write(StateVersion);
                 writer.Write(CurrentTick);
 
@@ -331,7 +332,7 @@ namespace HeadlessCampaignServer.Sync
                 // count and the ids of parties removed since the last send. Dirty flags are not
                 // cleared here; ClearAllDirtyFlags has to be called after sending, or the next
                 // delta repeats these entities.
-                writer.Write((byte)0x11);
+                writer.Write((byte)MessageType.DeltaUpdate);
                 writer.Write(StateVersion);
                 writer.Write(CurrentTick);
 
@@ -386,7 +387,7 @@ namespace HeadlessCampaignServer.Sync
             {
                 byte packetType = reader.ReadByte();
                 // Rejects delta packets (0x11); this reader only understands full records.
-                if (packetType != 0x10)
+                if (packetType != (byte)MessageType.FullSnapshot)
                     throw new System.IO.InvalidDataException($"Invalid snapshot type: {packetType:X2} (expected 0x10)");
 
                 StateVersion = reader.ReadUInt32();

@@ -271,7 +271,7 @@ namespace HeadlessCampaignServer.Network.Client
                 try
                 {
                     // Read header
-                    var bytesRead = ReadFully(_receiveBuffer, 0, 13);
+                    var bytesRead = ReadFully(_receiveBuffer, 0, MessageHeader.HeaderSize);
 
                     // ReadFully returns 0 only when the stream ends before all 13 bytes arrive.
                     if (bytesRead == 0)
@@ -284,7 +284,7 @@ namespace HeadlessCampaignServer.Network.Client
                     MessageHeader header;
                     // The header is parsed from the first 13 bytes of the shared buffer, so header
                     // reads and header size must stay in step.
-                    using (var ms = new MemoryStream(_receiveBuffer, 0, 13))
+                    using (var ms = new MemoryStream(_receiveBuffer, 0, MessageHeader.HeaderSize))
                     using (var reader = new BinaryReader(ms))
                     {
                         header = MessageHeader.Read(reader);

@@ -65,7 +65,7 @@ namespace HeadlessCampaignServer.Network.Server
             try
             {
                 // Leer header primero
-                _stream.BeginRead(_receiveBuffer, 0, 13, 
+                _stream.BeginRead(_receiveBuffer, 0, MessageHeader.HeaderSize, 
                     new AsyncCallback(OnHeaderReceived), null);
             }
             catch (Exception ex)
@@ -90,9 +90,9 @@ namespace HeadlessCampaignServer.Network.Server
                 }
 
                 // Completar el header si llegó fragmentado
-                while (bytesRead < 13)
+                while (bytesRead < MessageHeader.HeaderSize)
                 {
-                    int read = _stream.Read(_receiveBuffer, bytesRead, 13 - bytesRead);
+                    int read = _stream.Read(_receiveBuffer, bytesRead, MessageHeader.HeaderSize - bytesRead);
                     if (read == 0)
                     {
                         Disconnect();
@@ -102,7 +102,7 @@ namespace HeadlessCampaignServer.Network.Server
                 }
 
                 // Parsear header
-                using (var ms = new MemoryStream(_receiveBuffer, 0, 13))
+                using (var ms = new MemoryStream(_receiveBuffer, 0, MessageHeader.HeaderSize))
                 using (var reader = new BinaryReader(ms))
                 {
                     var header = MessageHeader.Read(reader);
