@@ -118,13 +118,13 @@ namespace HeadlessCampaignServer
             var frontier = new SimplePriorityQueue<int>();
             var cameFrom = new Dictionary<int, int>();
             var costSoFar = new Dictionary<int, float>();
-            var heuristics = new Dictionary<int, float>();
+            var priorities = new Dictionary<int, float>();
             var closed = new HashSet<int>();
 
             costSoFar[startFace] = 0f;
             // The start's priority is pure heuristic because its cost so far is zero.
-            heuristics[startFace] = Heuristic(startFace, endFace);
-            frontier.Enqueue(startFace, heuristics[startFace]);
+            priorities[startFace] = Heuristic(startFace, endFace);
+            frontier.Enqueue(startFace, priorities[startFace]);
 
             int iterations = 0;
             const int MAX_ITERATIONS = 50000;
@@ -158,9 +158,9 @@ namespace HeadlessCampaignServer
 
                     // Excluded faces are never entered, but the start face is searched even if it
                     // is listed.
-                    float newCost = GetMoveCost(current, neighbor, extraCostMultiplier,
+                    float stepCost = GetMoveCost(current, neighbor, extraCostMultiplier,
                         seaCostFromLand, landCostFromSea);
-                    float totalCost = costSoFar[current] + newCost;
+                    float totalCost = costSoFar[current] + stepCost;
 
                     // A neighbour is re-queued whenever a cheaper route is found; older entries
                     // for it become stale.
@@ -168,8 +168,8 @@ namespace HeadlessCampaignServer
                     {
                         cameFrom[neighbor] = current;
                         costSoFar[neighbor] = totalCost;
-                        heuristics[neighbor] = totalCost + Heuristic(neighbor, endFace);
-                        frontier.Enqueue(neighbor, heuristics[neighbor]);
+                        priorities[neighbor] = totalCost + Heuristic(neighbor, endFace);
+                        frontier.Enqueue(neighbor, priorities[neighbor]);
                     }
                 }
             }
@@ -185,8 +185,8 @@ namespace HeadlessCampaignServer
         {
             var from = _navMesh.Faces[fromFace];
             var to = _navMesh.Faces[toFace];
-            float dx = (float)to.CenterX - (float)from.CenterX;
-            float dy = (float)to.CenterY - (float)from.CenterY;
+            float dx = to.CenterX - from.CenterX;
+            float dy = to.CenterY - from.CenterY;
             return TaleWorlds.Library.MathF.Sqrt(dx * dx + dy * dy);
         }
 
@@ -228,25 +228,25 @@ namespace HeadlessCampaignServer
         /// </summary>
         private float GetTerrainCostModifier(TaleWorlds.Core.TerrainType terrain)
         {
-            // Keyed on the target face's GroupIndex cast to an integer; unlisted values cost 1.0.
-            switch ((int)terrain)
+            // Keyed on the target face's terrain (its GroupIndex); unlisted values cost 1.0.
+            switch (terrain)
             {
-                case 1: return 1.0f;
-                case 5: return 1.0f;
-                case 2: return 1.2f;
-                case 15: return 1.5f;
-                case 4: return 1.3f;
-                case 7: return 2.0f;
-                case 3: return 1.4f;
-                case 10: return 1.0f;
-                case 11: return 1.0f;
-                case 17: return 0.8f;
-                case 6: return 1.2f;
-                case 8: return 1.0f;
-                case 13: return 1.5f;
-                case 16: return 1.3f;
-                case 18: return 1.0f;
-                case 19: return 1.0f;
+                case TerrainType.Plain: return 1.0f;
+                case TerrainType.RuralArea: return 1.0f;
+                case TerrainType.Steppe: return 1.2f;
+                case TerrainType.Snow: return 1.5f;
+                case TerrainType.Hills: return 1.3f;
+                case TerrainType.Mountain: return 2.0f;
+                case TerrainType.Forest: return 1.4f;
+                case TerrainType.Lake: return 1.0f;
+                case TerrainType.Coast: return 1.0f;
+                case TerrainType.Road: return 0.8f;
+                case TerrainType.Dune: return 1.2f;
+                case TerrainType.Bridge: return 1.0f;
+                case TerrainType.Swamp: return 1.5f;
+                case TerrainType.Desert: return 1.3f;
+                case TerrainType.Fording: return 1.0f;
+                case TerrainType.ShallowRiver: return 1.0f;
                 default: return 1.0f;
             }
         }
@@ -278,7 +278,7 @@ namespace HeadlessCampaignServer
             for (int i = 0; i < path.Count && ptr < MAX_PATH_POINTS - 1; i += downsampleRate)
             {
                 var face = _navMesh.Faces[path[i]];
-                result.PathPoints[ptr] = new TaleWorlds.Library.Vec2((float)face.CenterX, (float)face.CenterY);
+                result.PathPoints[ptr] = new TaleWorlds.Library.Vec2(face.CenterX, face.CenterY);
                 ptr++;
             }
 

@@ -126,7 +126,7 @@ namespace HeadlessCampaignServer
             {
                 // The campaign is made lazily through a factory that the game manager calls.
                 MBGameManager.StartNewGame(new SandBox.SandBoxGameManager(
-                    () => new Campaign((CampaignGameMode)1)
+                    () => new Campaign(CampaignGameMode.Campaign)
                 ));
                 _started = true;
 
