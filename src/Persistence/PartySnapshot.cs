@@ -12,7 +12,7 @@ using TaleWorlds.ObjectSystem;
 namespace HeadlessCampaignServer.Persistence
 {
     /// <summary>
-    /// WORK ORDER 4.5: Party state snapshot for persistence
+    /// Party state snapshot for persistence
     /// Captures troops, inventory, position at save time
     /// </summary>
     public class PartySnapshot
@@ -182,8 +182,7 @@ namespace HeadlessCampaignServer.Persistence
             CharacterObject leader = null;
             // Only the first hero in the roster is kept as leader; any other hero is also left in
             // place by the IsHero check in the removal loop.
-            var roster_list = roster.GetTroopRoster();
-            foreach (var element in roster_list)
+            foreach (var element in roster.GetTroopRoster())
             {
                 if (element.Character?.IsHero == true)
                 {
