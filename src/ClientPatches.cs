@@ -131,11 +131,11 @@ namespace HeadlessCampaignServer
             {
                 // The postfix and prefix signatures must match Harmony's injection names such as
                 // __result and __instance.
-                var mpType = AccessTools.Method(typeof(TaleWorlds.CampaignSystem.Party.MobileParty), "OnAiTick");
-                if (mpType != null)
+                var onAiTick = AccessTools.Method(typeof(TaleWorlds.CampaignSystem.Party.MobileParty), "OnAiTick");
+                if (onAiTick != null)
                 {
                     var prefix = typeof(ClientPatches).GetMethod(nameof(Prefix_SkipGhostAiTick), BindingFlags.Static | BindingFlags.NonPublic);
-                    harmony.Patch(mpType, prefix: new HarmonyMethod(prefix));
+                    harmony.Patch(onAiTick, prefix: new HarmonyMethod(prefix));
                     patchCount++;
                     Debug.Print("[ClientPatches] Ghost AI tick skip patch applied", 0, Debug.DebugColor.White);
                 }

@@ -311,17 +311,17 @@ namespace HeadlessCampaignServer
 
         #region Terrain
 
-        public CampaignTerrainType GetFaceTerrainType(PathFaceRecord faceIndex)
+        public CampaignTerrainType GetFaceTerrainType(PathFaceRecord face)
         {
             if (_navMesh == null) return CampaignTerrainType.Mountain;
             
-            if (faceIndex.FaceIndex < 0 || faceIndex.FaceIndex >= _navMesh.FaceCount)
+            if (face.FaceIndex < 0 || face.FaceIndex >= _navMesh.FaceCount)
                 return CampaignTerrainType.Mountain;
             
             // Terrain is read straight from the face's GroupIndex cast to the enum, so the
             // exported group numbers must match the enum values. Missing or out-of-range faces
             // report Mountain.
-            return (CampaignTerrainType)_navMesh.Faces[faceIndex.FaceIndex].GroupIndex;
+            return (CampaignTerrainType)_navMesh.Faces[face.FaceIndex].GroupIndex;
         }
 
         public CampaignTerrainType GetTerrainTypeAtPosition(in CampaignVec2 vec2)

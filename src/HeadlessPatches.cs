@@ -316,8 +316,8 @@ namespace HeadlessCampaignServer
                     __result = new MBReadOnlyList<Settlement>(new MBList<Settlement>());
                     return false;
                 }
-                // haltPos is not read afterwards; distance is measured through EuclideanDistance.
-                Vec2 haltPos = town.Settlement.GetPosition2D;
+                // townPos is not read afterwards; distance is measured through EuclideanDistance.
+                Vec2 townPos = town.Settlement.GetPosition2D;
                 MBList<Settlement> closeList = new MBList<Settlement>();
                 foreach (Settlement candidate in Settlement.All)
                 {
@@ -358,7 +358,7 @@ namespace HeadlessCampaignServer
             // including constructors, runs no original body. Non-void methods return the default
             // value of their type.
             var skipPrefix = typeof(HeadlessPatches).GetMethod("SkipMethod_Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-            var skipFin = typeof(HeadlessPatches).GetMethod("Universal_Finalizer", BindingFlags.Static | BindingFlags.NonPublic);
+            var universalFinalizer = typeof(HeadlessPatches).GetMethod("Universal_Finalizer", BindingFlags.Static | BindingFlags.NonPublic);
 
             try
             {
@@ -432,16 +432,15 @@ namespace HeadlessCampaignServer
                         catch { failed++; }
                     }
                     // Finalizer on all declared methods
-                    int m2 = 0;
+                    int cursorCount = 0;
                     foreach (var m in mapCursorType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                     {
                         if (m.IsAbstract) continue;
-                        // skipFin is the universal finalizer, not a skip. Despite the name, the
-                        // original bodies still run.
-                        try { harmony.Patch(m, finalizer: new HarmonyMethod(skipFin)); m2++; patched++; }
+                        // The finalizer skips nothing: the original bodies still run.
+                        try { harmony.Patch(m, finalizer: new HarmonyMethod(universalFinalizer)); cursorCount++; patched++; }
                         catch { failed++; }
                     }
-                    if (m2 > 0) TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] MapCursor finalizer: {m2} methods",
+                    if (cursorCount > 0) TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] MapCursor finalizer: {cursorCount} methods",
                         0, Debug.DebugColor.White, 17592186044416UL);
                 }
 
@@ -449,30 +448,30 @@ namespace HeadlessCampaignServer
                 var mapSceneType = AccessTools.TypeByName("SandBox.View.Map.MapScene");
                 if (mapSceneType != null)
                 {
-                    int ms = 0;
+                    int sceneCount = 0;
                     foreach (var m in mapSceneType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                     {
                         // MapScene leaves out accessors, as the model types do. MapView, below,
                         // includes them.
                         if (m.IsAbstract || m.IsSpecialName) continue;
-                        try { harmony.Patch(m, finalizer: new HarmonyMethod(skipFin)); ms++; patched++; }
+                        try { harmony.Patch(m, finalizer: new HarmonyMethod(universalFinalizer)); sceneCount++; patched++; }
                         catch { failed++; }
                     }
-                    if (ms > 0) TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] MapScene finalizer: {ms} methods", 0, Debug.DebugColor.White, 17592186044416UL);
+                    if (sceneCount > 0) TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] MapScene finalizer: {sceneCount} methods", 0, Debug.DebugColor.White, 17592186044416UL);
                 }
 
                 // --- MapView (all non-abstract methods) ---
                 var mapViewType = AccessTools.TypeByName("SandBox.View.Map.MapView");
                 if (mapViewType != null)
                 {
-                    int mv = 0;
+                    int viewCount = 0;
                     foreach (var m in mapViewType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                     {
                         if (m.IsAbstract) continue;
-                        try { harmony.Patch(m, finalizer: new HarmonyMethod(skipFin)); mv++; patched++; }
+                        try { harmony.Patch(m, finalizer: new HarmonyMethod(universalFinalizer)); viewCount++; patched++; }
                         catch { failed++; }
                     }
-                    if (mv > 0) TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] MapView finalizer: {mv} methods", 0, Debug.DebugColor.White, 17592186044416UL);
+                    if (viewCount > 0) TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] MapView finalizer: {viewCount} methods", 0, Debug.DebugColor.White, 17592186044416UL);
                 }
             }
             catch (Exception ex)
@@ -499,37 +498,37 @@ namespace HeadlessCampaignServer
 
         private static void PatchScreenSystemUpdate(Harmony harmony, ref int patched, ref int failed)
         {
-            var skipFin = typeof(HeadlessPatches).GetMethod("Universal_Finalizer", BindingFlags.Static | BindingFlags.NonPublic);
+            var universalFinalizer = typeof(HeadlessPatches).GetMethod("Universal_Finalizer", BindingFlags.Static | BindingFlags.NonPublic);
             // Local counters are used because the callback block needs to increment them directly.
             // They are added to the caller's totals at the end.
-            int e = 0, f = 0;
+            int screenPatched = 0, screenFailed = 0;
             BindingFlags bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             // The manager types are patched with Static added, so static entry points are covered
             // too. ScreenBase and ScreenLayer use instance methods only.
             BindingFlags staticBf = bf | BindingFlags.Static;
 
-            PatchAllMethodsOnType(harmony, "TaleWorlds.Engine.EngineScreenManager", "EngineScreenManager", staticBf, skipFin, ref e, ref f);
-            PatchAllMethodsOnType(harmony, "TaleWorlds.ScreenSystem.ScreenManager", "ScreenManager", staticBf, skipFin, ref e, ref f);
-            PatchAllMethodsOnType(harmony, "TaleWorlds.ScreenSystem.ScreenBase", "ScreenBase", bf, skipFin, ref e, ref f);
-            PatchAllMethodsOnType(harmony, "TaleWorlds.ScreenSystem.ScreenLayer", "ScreenLayer", bf, skipFin, ref e, ref f);
+            PatchAllMethodsOnType(harmony, "TaleWorlds.Engine.EngineScreenManager", "EngineScreenManager", staticBf, universalFinalizer, ref screenPatched, ref screenFailed);
+            PatchAllMethodsOnType(harmony, "TaleWorlds.ScreenSystem.ScreenManager", "ScreenManager", staticBf, universalFinalizer, ref screenPatched, ref screenFailed);
+            PatchAllMethodsOnType(harmony, "TaleWorlds.ScreenSystem.ScreenBase", "ScreenBase", bf, universalFinalizer, ref screenPatched, ref screenFailed);
+            PatchAllMethodsOnType(harmony, "TaleWorlds.ScreenSystem.ScreenLayer", "ScreenLayer", bf, universalFinalizer, ref screenPatched, ref screenFailed);
 
             // ---- EngineCallbacksGenerated: finalizer on every callback whose
             //      name contains "Screen". ----
             try
             {
-                var ecbType = AccessTools.TypeByName("ManagedCallbacks.EngineCallbacksGenerated");
-                if (ecbType != null)
+                var callbacksType = AccessTools.TypeByName("ManagedCallbacks.EngineCallbacksGenerated");
+                if (callbacksType != null)
                 {
-                    int cb = 0;
-                    foreach (var m in ecbType.GetMethods(staticBf))
+                    int callbackCount = 0;
+                    foreach (var m in callbacksType.GetMethods(staticBf))
                     {
                         // The name match is case-sensitive and matches on a substring, so any
                         // callback whose name contains "Screen" anywhere is included.
                         if (!m.Name.Contains("Screen")) continue;
-                        try { harmony.Patch(m, finalizer: new HarmonyMethod(skipFin)); cb++; e++; }
-                        catch { f++; }
+                        try { harmony.Patch(m, finalizer: new HarmonyMethod(universalFinalizer)); callbackCount++; screenPatched++; }
+                        catch { screenFailed++; }
                     }
-                    TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] EngineCallbacksGenerated screen callbacks: {cb} patched",
+                    TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] EngineCallbacksGenerated screen callbacks: {callbackCount} patched",
                         0, Debug.DebugColor.White, 17592186044416UL);
                 }
             }
@@ -537,11 +536,11 @@ namespace HeadlessCampaignServer
             {
                 TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] Callbacks patch error: {ex.Message}",
                     0, Debug.DebugColor.White, 17592186044416UL);
-                f++;
+                screenFailed++;
             }
 
-            patched += e;
-            failed += f;
+            patched += screenPatched;
+            failed += screenFailed;
         }
 
         /// <summary>
@@ -637,17 +636,17 @@ namespace HeadlessCampaignServer
         {
             try
             {
-                var wt = typeof(DefaultMapWeatherModel);
+                var weatherModelType = typeof(DefaultMapWeatherModel);
                 bool getterPatched = false;
-                foreach (var m in wt.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                foreach (var m in weatherModelType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                 {
                     try
                     {
                         // Property getters are found by their compiled accessor name.
                         if (m.Name == "get_WeatherUpdateFrequency")
                         {
-                            var pf = typeof(HeadlessPatches).GetMethod("WeatherUpdateFrequency_Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-                            harmony.Patch(m, prefix: new HarmonyMethod(pf));
+                            var prefix = typeof(HeadlessPatches).GetMethod("WeatherUpdateFrequency_Prefix", BindingFlags.Static | BindingFlags.NonPublic);
+                            harmony.Patch(m, prefix: new HarmonyMethod(prefix));
                             TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] {m.Name} patched OK (DeclaringType={m.DeclaringType.Name})",
                                 0, TaleWorlds.Library.Debug.DebugColor.White, 17592186044416UL);
                             patched++;
@@ -655,8 +654,8 @@ namespace HeadlessCampaignServer
                         }
                         else if (m.Name == "GetWeatherEventInPosition")
                         {
-                            var pf = typeof(HeadlessPatches).GetMethod("GetWeatherEventInPosition_Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-                            harmony.Patch(m, prefix: new HarmonyMethod(pf));
+                            var prefix = typeof(HeadlessPatches).GetMethod("GetWeatherEventInPosition_Prefix", BindingFlags.Static | BindingFlags.NonPublic);
+                            harmony.Patch(m, prefix: new HarmonyMethod(prefix));
                             TaleWorlds.Library.Debug.Print($"[HeadlessCampaignServer] {m.Name} patched OK",
                                 0, TaleWorlds.Library.Debug.DebugColor.White, 17592186044416UL);
                             patched++;
@@ -671,13 +670,13 @@ namespace HeadlessCampaignServer
                 }
 
                 // AccessTools fallback for the getter, when the loop above did not patch it
-                var getter = AccessTools.Method(wt, "get_WeatherUpdateFrequency");
+                var getter = AccessTools.Method(weatherModelType, "get_WeatherUpdateFrequency");
                 if (getter != null && !getterPatched)
                 {
                     try
                     {
-                        var pf = typeof(HeadlessPatches).GetMethod("WeatherUpdateFrequency_Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-                        harmony.Patch(getter, prefix: new HarmonyMethod(pf));
+                        var prefix = typeof(HeadlessPatches).GetMethod("WeatherUpdateFrequency_Prefix", BindingFlags.Static | BindingFlags.NonPublic);
+                        harmony.Patch(getter, prefix: new HarmonyMethod(prefix));
                         TaleWorlds.Library.Debug.Print("[HeadlessCampaignServer] WeatherUpdateFrequency via AccessTools OK",
                             0, TaleWorlds.Library.Debug.DebugColor.White, 17592186044416UL);
                         patched++;

@@ -626,7 +626,7 @@ namespace HeadlessCampaignServer.Coop
         {
             try
             {
-                int caught = 0;
+                int sentCount = 0;
                 foreach (var existingClient in _server.GetAllClients())
                 {
                     if (existingClient.PlayerId == newClient.PlayerId) continue;
@@ -654,7 +654,7 @@ namespace HeadlessCampaignServer.Coop
                     };
 
                     newClient.Send(MessageType.PlayerCharacterBroadcast, msg.Serialize());
-                    caught++;
+                    sentCount++;
                     Debug.Print(
                         $"[CoopManager] Catchup: sent '{existingClient.PlayerName}' " +
                         $"(hero='{msg.HeroName}', pos=({pos.x:F1},{pos.y:F1})) " +
@@ -663,7 +663,7 @@ namespace HeadlessCampaignServer.Coop
                 }
 
                 Debug.Print(
-                    $"[CoopManager] Catchup complete: sent {caught} existing player(s) " +
+                    $"[CoopManager] Catchup complete: sent {sentCount} existing player(s) " +
                     $"to '{newClient.PlayerName}' (PlayerId:{newClient.PlayerId})",
                     0, Debug.DebugColor.White);
             }

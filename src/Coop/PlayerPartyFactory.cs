@@ -225,9 +225,9 @@ namespace HeadlessCampaignServer.Coop
                             isFemaleProp.SetValue(hero, true);
                         else
                         {
-                            var charIsFemale = typeof(CharacterObject).GetProperty("IsFemale");
-                            if (charIsFemale != null && charIsFemale.CanWrite)
-                                charIsFemale.SetValue(hero.CharacterObject, true);
+                            var charIsFemaleProp = typeof(CharacterObject).GetProperty("IsFemale");
+                            if (charIsFemaleProp != null && charIsFemaleProp.CanWrite)
+                                charIsFemaleProp.SetValue(hero.CharacterObject, true);
                         }
                         Debug.Print("[PlayerPartyFactory] Set hero gender: Female", 0, Debug.DebugColor.Red);
                     }

@@ -190,7 +190,7 @@ namespace HeadlessCampaignServer.Sync
             uint mainHeroId = Hero.MainHero?.Id.InternalValue ?? 0;
             
             int partiesApplied = 0, teleportsForced = 0, notFoundParties = 0, skippedInvalidParties = 0, lockedThisCycle = 0;
-            int settlementsApplied2 = 0, heroesApplied2 = 0, notFoundSettlements = 0, notFoundHeroes = 0;
+            int settlementsThisCycle = 0, heroesThisCycle = 0, notFoundSettlements = 0, notFoundHeroes = 0;
             int errorsThisCycle = 0;
             
             foreach (var remoteParty in stateSync.AllParties)
@@ -228,7 +228,7 @@ namespace HeadlessCampaignServer.Sync
                         // A target off the map, or exactly at the origin, is replaced by the
                         // party's reported position, so the party heads for where the server has
                         // it.
-                        if (targetX < 0 || targetX > MAP_MAX_X || targetY < 0 || targetY > MAP_MAX_Y || (targetX == 0 && targetY == 0))
+                        if (targetX < MAP_MIN_X || targetX > MAP_MAX_X || targetY < MAP_MIN_Y || targetY > MAP_MAX_Y || (targetX == 0 && targetY == 0))
                         { targetX = remoteParty.PosX; targetY = remoteParty.PosY; }
                         
                         var newTarget = new Vec2(targetX, targetY);
@@ -274,22 +274,22 @@ namespace HeadlessCampaignServer.Sync
             }
             
             // Settlements
-            foreach (var rs in stateSync.AllSettlements)
+            foreach (var remoteSettlement in stateSync.AllSettlements)
             {
-                var ls = FindSettlementCached(rs.Id);
-                if (ls == null) { notFoundSettlements++; continue; }
-                if (DryRunMode) { settlementsApplied2++; continue; }
+                var localSettlement = FindSettlementCached(remoteSettlement.Id);
+                if (localSettlement == null) { notFoundSettlements++; continue; }
+                if (DryRunMode) { settlementsThisCycle++; continue; }
                 try
                 {
-                    if (ls.Town != null)
+                    if (localSettlement.Town != null)
                     {
-                        if (Math.Abs(ls.Town.Prosperity - rs.Prosperity) > 5f) ls.Town.Prosperity = rs.Prosperity;
-                        if (Math.Abs(ls.Town.FoodStocks - rs.FoodStocks) > 2f) ls.Town.FoodStocks = rs.FoodStocks;
-                        if (Math.Abs(ls.Town.Loyalty - rs.Loyalty) > 2f) ls.Town.Loyalty = rs.Loyalty;
-                        if (Math.Abs(ls.Town.Security - rs.Security) > 2f) ls.Town.Security = rs.Security;
+                        if (Math.Abs(localSettlement.Town.Prosperity - remoteSettlement.Prosperity) > 5f) localSettlement.Town.Prosperity = remoteSettlement.Prosperity;
+                        if (Math.Abs(localSettlement.Town.FoodStocks - remoteSettlement.FoodStocks) > 2f) localSettlement.Town.FoodStocks = remoteSettlement.FoodStocks;
+                        if (Math.Abs(localSettlement.Town.Loyalty - remoteSettlement.Loyalty) > 2f) localSettlement.Town.Loyalty = remoteSettlement.Loyalty;
+                        if (Math.Abs(localSettlement.Town.Security - remoteSettlement.Security) > 2f) localSettlement.Town.Security = remoteSettlement.Security;
                     }
                     SettlementsApplied++;
-                    settlementsApplied2++;
+                    settlementsThisCycle++;
                 }
                 catch (Exception) { ValidationErrors++; errorsThisCycle++; }
             }
@@ -302,14 +302,14 @@ namespace HeadlessCampaignServer.Sync
                 if (localHero == null) { notFoundHeroes++; continue; }
                 if (!localHero.IsAlive) continue;
                 if (localHero == Hero.MainHero) continue;
-                if (DryRunMode) { heroesApplied2++; continue; }
+                if (DryRunMode) { heroesThisCycle++; continue; }
                 try
                 {
                     int goldDiff = remoteHero.Gold - localHero.Gold;
                     if (Math.Abs(goldDiff) > 100) localHero.ChangeHeroGold(goldDiff);
                     if (remoteHero.HitPoints > localHero.HitPoints) localHero.Heal(remoteHero.HitPoints - localHero.HitPoints, false);
                     HeroesApplied++;
-                    heroesApplied2++;
+                    heroesThisCycle++;
                 }
                 catch (Exception) { ValidationErrors++; errorsThisCycle++; }
             }
@@ -317,10 +317,10 @@ namespace HeadlessCampaignServer.Sync
             // Logs the first five cycles and then every 50th to limit log volume.
             if (TotalApplyCycles <= 5 || TotalApplyCycles % 50 == 0)
             {
-                string pad = DryRunMode ? "DRY" : "LIVE";
-                Debug.Print($"[SafeApply] [{pad}] Cycle {TotalApplyCycles}: " +
+                string mode = DryRunMode ? "DRY" : "LIVE";
+                Debug.Print($"[SafeApply] [{mode}] Cycle {TotalApplyCycles}: " +
                     $"intent={partiesApplied}, teleport={teleportsForced}, notFound={notFoundParties}, skip={skippedInvalidParties}, aiLocked={lockedThisCycle} | " +
-                    $"sett={settlementsApplied2}, heroes={heroesApplied2} | " +
+                    $"sett={settlementsThisCycle}, heroes={heroesThisCycle} | " +
                     $"errors={errorsThisCycle} | cache: {_partyCache.Count}p/{_settlementCache.Count}s/{_heroCache.Count}h | " +
                     $"total: aiLocked={_aiLockedParties.Count}, targets={_lastTargetSet.Count}",
                     0, Debug.DebugColor.White);

@@ -496,7 +496,7 @@ namespace HeadlessCampaignServer.Network.Client
 
                 // This is a linear search for each incoming category, so a merge costs roughly the
                 // existing count times the incoming count.
-                int idx = m.Categories.FindIndex(cat2 => cat2.CategoryId == cat.CategoryId);
+                int idx = m.Categories.FindIndex(existing => existing.CategoryId == cat.CategoryId);
                 if (idx >= 0)
                     m.Categories[idx] = cat;
                 else
